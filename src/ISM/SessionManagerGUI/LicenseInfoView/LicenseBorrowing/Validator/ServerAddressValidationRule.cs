@@ -1,0 +1,17 @@
+using System.Globalization;
+using System.Windows.Controls;
+
+namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing.Validator
+{
+    class ServerAddressValidationRule : ValidationRule
+    {
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            string nperiod = value as string;
+            string message;
+            bool isValid = LicBorValidator.IsServerIpValid(nperiod, out message);
+            ValidationResult valRes = new ValidationResult(isValid, message);
+            return valRes;
+        }
+    }
+}

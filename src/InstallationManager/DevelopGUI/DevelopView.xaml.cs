@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+
+using Microsoft.Win32;
+
+using torneTec.SessionManagerGUI.UserMessages;
+
+namespace torneTec.SessionManagerGUI.DevelopGUI
+{
+    /// <summary>
+    /// Interaction logic for DevelopView.xaml
+    /// </summary>
+    public partial class DevelopView : UserControl
+    {
+        #region Constructors
+
+        public DevelopView()
+        {
+            InitializeComponent();
+        }
+        #endregion
+
+        #region Button handler
+        private void buttonExploreTempDir_Click(object sender, RoutedEventArgs e)
+        {
+            SystemService.StartExternalProcess(ApplicationState.Instance.DemandSessionManagerTempFolder().FullName, string.Empty);
+        }
+
+        private void buttonExploreBinDir_Click(object sender, RoutedEventArgs e)
+        {
+            SystemService.StartExternalProcess(ApplicationState.Instance.AppDirBin, string.Empty);
+        }
+
+        private void buttonExploreAppDataDir_Click(object sender, RoutedEventArgs e)
+        {
+            DirectoryInfo dInfo;
+            if (ApplicationState.Instance.TryGetAppDataPath(out dInfo))
+            {
+                SystemService.StartExternalProcess(dInfo.FullName, string.Empty);
+            }
+        }
+
+        private void ButtonExploreConfigDir_Click(object sender, RoutedEventArgs e)
+        {
+            DirectoryInfo dInfo;
+            if (ApplicationState.Instance.TryGetAppDataConfigFolder(out dInfo))
+            {
+                SystemService.StartExternalProcess(dInfo.FullName, string.Empty);
+            }
+        }
+
+        private void ButtonExploreLicBDir_Click(object sender, RoutedEventArgs e)
+        {
+            DirectoryInfo dInfo;
+            if (ApplicationState.Instance.TryGetAppDataLicBFolder(out dInfo))
+            {
+                SystemService.StartExternalProcess(dInfo.FullName, string.Empty);
+            }
+        }
+
+        private void ButtonExploreAddDataTORNETECDir_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // ALLUSERSPROFILE e.g. c:\ProgramData
+                string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
+                DirectoryInfo dInfo = new DirectoryInfo(path);
+                DirectoryInfo dInfoTornetec = dInfo.CreateSubdirectory("torneTec");
+                SystemService.StartExternalProcess(dInfoTornetec.FullName, string.Empty);
+            }
+            catch { }
+        }
+
+        private void ButtonClearLog_Click(object sender, RoutedEventArgs e)
+        {
+            MessageHandler.Instance.ClearTrace();
+        }
+
+        private void ButtonShowLog_Click(object sender, RoutedEventArgs e)
+        {
+            MessageHandler.Instance.ShowTrace();
+        }
+
+        private void ButtonCleardSPACEPendingReboot_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string path = @"SOFTWARE\torneTec\_PendingReboot";
+
+                // this will throw an exception if you have not Admin privileges
+                // e.g. use Visual Studio in admin mode
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (key != null)
+                    {
+                        key.Close();
+                        Registry.LocalMachine.DeleteSubKey(path, false);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageHandler.Instance.WriteExceptionToLog("Failed deleting subkey.", ex, true);
+            }
+        }
+
+        private void ButtonSetdSPACEPendingReboot_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        private void ButtonExportPendingReboot_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        private void ButtonClearPendingReboot_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        #endregion
+    } // class
+} // namespace

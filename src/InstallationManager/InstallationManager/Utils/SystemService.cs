@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using torneTec.SessionManager;
+using torneTec.SessionManagerGUI.Validator;
+
+namespace torneTec.SessionManagerGUI
+{
+    public static class SystemService
+    {
+        private const int EwxReboot = 2;
+        private const int SePrivilegeEnabled = 0x00000002;
+        private const string SeShutdownName = "SeShutdownPrivilege";
+        private const int TokenAdjustPrivileges = 0x00000020;
+        private const int TokenQuery = 0x00000008;
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal struct TokPriv1Luid
+        {
+            public int Count;
+            public long Luid;
+            public int Attr;
+        }
+
+        [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
+        internal static extern bool AdjustTokenPrivileges(
+            IntPtr htok,
+            bool disall,
+            ref TokPriv1Luid newst,
+            int len,
+            IntPtr prev,
+            IntPtr relen);
+
+        [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
+        internal static extern bool ExitWindowsEx(int flg, int rea);
+
+        [DllImport("kernel32.dll", ExactSpelling = true)]
+        internal static extern IntPtr GetCurrentProcess();
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        internal static extern bool LookupPrivilegeValue(string host, string name, ref long pluid);
+
+        [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
+        internal static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
+
+        private static void CanonicalizeDacl(NativeObjectSecurity objectSecurity)
+        {
+            if (objectSecurity == null)
+            {
+                throw new ArgumentNullException("objectSecurity");
+            }
+            if (objectSecurity.AreAccessRulesCanonical)
+            {
+            }
+            else
+            {
+                RawSecurityDescriptor descriptor = new RawSecurityDescriptor(objectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
+                List<CommonAce> list = new List<CommonAce>();
+                List<CommonAce> list2 = new List<CommonAce>();
+                List<CommonAce> list3 = new List<CommonAce>();
+                List<CommonAce> list4 = new List<CommonAce>();
+                List<CommonAce> list5 = new List<CommonAce>();
+                foreach (CommonAce ace in descriptor.DiscretionaryAcl)
+                {
+                    if ((ace.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
+                    {
+                        list3.Add(ace);
+                    }
+                    else
+                    {
+                        switch (ace.AceType)
+                        {
+                            case AceType.AccessAllowed:
+                                list4.Add(ace);
+                                break;
+
+                            case AceType.AccessDenied:
+                                list.Add(ace);
+                                break;
+
+                            case AceType.AccessAllowedObject:
+                                list5.Add(ace);
+                                break;
+
+                            case AceType.AccessDeniedObject:
+                                list2.Add(ace);
+                                break;
+                        }
+                    }
+                }
+                int aceIndex = 0;
+                RawAcl newDacl = new RawAcl(descriptor.DiscretionaryAcl.Revision, descriptor.DiscretionaryAcl.Count);
+                list.ForEach(x =>
+                {
+                    newDacl.InsertAce(aceIndex++, x);
+                });
+                list2.ForEach(x =>
+                {
+                    newDacl.InsertAce(aceIndex++, x);
+                });
+                list4.ForEach(x =>
+                {
+                    newDacl.InsertAce(aceIndex++, x);
+                });
+                list5.ForEach(x =>
+                {
+                    newDacl.InsertAce(aceIndex++, x);
+                });
+                list3.ForEach(x =>
+                {
+                    newDacl.InsertAce(aceIndex++, x);
+                });
+                if (aceIndex != descriptor.DiscretionaryAcl.Count)
+                {
+                    return;
+                }
+                descriptor.DiscretionaryAcl = newDacl;
+                objectSecurity.SetSecurityDescriptorSddlForm(descriptor.GetSddlForm(AccessControlSections.Access), AccessControlSections.Access);
+            }
+        }
+
+        private static void DoExitWin(int flg)
+        {
+            bool flag;
+            IntPtr htok = GetCurrentProcess();
+            IntPtr zero = IntPtr.Zero;
+            flag = OpenProcessToken(htok, 40, ref zero);
+            TokPriv1Luid newst = new TokPriv1Luid
+            {
+                Count = 1,
+                Luid = 0L,
+                Attr = SePrivilegeEnabled
+            };
+            flag = LookupPrivilegeValue(null, SeShutdownName, ref newst.Luid);
+            flag = AdjustTokenPrivileges(zero, false, ref newst, 0, IntPtr.Zero, IntPtr.Zero);
+            flag = ExitWindowsEx(flg, 0);
+        }
+
+        /// <summary>
+        /// Adds "modify" rights for <B>everyone</B> to the specified file.
+        /// </summary>
+        /// <param name="fi">The file.</param>
+        /// <returns>True if the access rights have been modified.</returns>
+        public static bool AddModifyRightForEveryone(FileInfo fi)
+        {
+            bool retVal = false;
+            try
+            {
+                if (PreconditionValidator.Instance.HasUserAdminRights)
+                {
+                    FileSecurity fileSecurity = fi.GetAccessControl();
+                    CanonicalizeDacl(fileSecurity);
+                    SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    NTAccount ntAccount = (NTAccount)everyone.Translate(typeof(NTAccount));
+                    string strEveryone = ntAccount.ToString();
+                    FileSystemAccessRule rule = new FileSystemAccessRule(strEveryone, FileSystemRights.Modify, AccessControlType.Allow);
+
+                    fileSecurity.AddAccessRule(rule);
+                    fi.SetAccessControl(fileSecurity);
+                    retVal = true;
+                }                
+            }
+            catch (Exception ex)
+            {
+                bool isLogIsOfImportance = PreconditionValidator.Instance.HasUserAdminRights;
+                SessionManagerLogging.WriteExceptionLogEntry(isLogIsOfImportance, "An exception occurred at method torneTec.SessionManagerGUI.OS.SystemService.AddModifyRightForEveryone.", ex);
+            }
+            return retVal;
+        }
+
+        /// <summary>
+        /// Adds "modify" rights for <B>everyone</B> to the specified directory.
+        /// </summary>
+        /// <param name="di">The directory.</param>
+        /// <returns>True if the access rights have been modified.</returns>
+        public static bool AddModifyRightForEveryone(DirectoryInfo di)
+        {
+            bool retVal = false;
+            try
+            {
+                if (PreconditionValidator.Instance.HasUserAdminRights)
+                {
+                    DirectorySecurity dirAcl = di.GetAccessControl();
+                    CanonicalizeDacl(dirAcl);
+                    SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    NTAccount ntAccount = (NTAccount)everyone.Translate(typeof(NTAccount));
+                    string strEveryone = ntAccount.ToString();
+                    FileSystemAccessRule rule = new FileSystemAccessRule(strEveryone, FileSystemRights.Modify, AccessControlType.Allow);
+                    dirAcl.AddAccessRule(rule);
+
+                    di.SetAccessControl(dirAcl);
+                    retVal = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                bool isLogIsOfImportance = PreconditionValidator.Instance.HasUserAdminRights;
+                SessionManagerLogging.WriteExceptionLogEntry(isLogIsOfImportance, "An exception occurred at method torneTec.SessionManagerGUI.OS.SystemService.AddModifyRightForEveryone.", ex);
+            }
+            return retVal;
+        }
+
+        public static bool Reboot()
+        {
+            try
+            {
+                DoExitWin(EwxReboot);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                SessionManagerLogging.WriteExceptionLogEntry(true, "An error occurred at method torneTec.SessionManagerGUI.OS.SystemService.Reboot. Method will return false.", ex);
+                return false;
+            }
+        }
+
+        public static bool StartExternalProcess(string nameOfFile, string arguments, string workingDir)
+        {
+            bool retVal = false;
+            try
+            {
+                Process[] processes = Process.GetProcessesByName(nameOfFile);
+                if (processes.Length == 0)
+                {
+                    Process process = new Process();
+                    process.StartInfo.FileName = nameOfFile;
+                    process.StartInfo.Arguments = arguments;
+
+                    if (!String.IsNullOrWhiteSpace(workingDir))
+                    {
+                        process.StartInfo.WorkingDirectory = workingDir;
+                    }
+
+                    retVal = process.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                SessionManagerLogging.WriteExceptionLogEntry(true, "An error occurred at method torneTec.SessionManagerGUI.OS.SystemService.StartExternalProcess.", ex);
+            }
+            return retVal;
+        }
+        public static bool StartExternalProcess(string nameOfFile, string arguments)
+        {
+            bool retVal = false;
+            try
+            {
+                Process[] processes = Process.GetProcessesByName(nameOfFile);
+                if (processes.Length == 0)
+                {
+                    Process process = new Process();
+                    process.StartInfo.FileName = nameOfFile;
+                    process.StartInfo.Arguments = arguments;
+                    retVal = process.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                SessionManagerLogging.WriteExceptionLogEntry(true, "An error occurred at method torneTec.SessionManagerGUI.OS.SystemService.StartExternalProcess.", ex);
+            }
+            return retVal;
+        }
+    }
+}
