@@ -1,7 +1,6 @@
 namespace torneTec.SessionManagerGUI
 {
     using torneTec.SessionManager;
-    using torneTec.SessionManager.Services;
     using torneTec.SessionManagerGUI.Config;
     using torneTec.SessionManagerGUI.LicenseBorrowing;
     using torneTec.SessionManagerGUI.MainWindowVM;

@@ -2,23 +2,14 @@ using System;
 using System.Linq;
 using System.Text;
 using torneTec.SessionManagerGUI.InstallationsVM;
-using torneTec.SessionManagerGUI.HW;
-using torneTec.SessionManagerGUI.InstIntegrationVM;
 using torneTec.SessionManagerInterfaces;
 using torneTec.SessionManager;
 using System.ComponentModel;
 using torneTec.SessionManagerGUI.MatlabInstallationsVM;
 using torneTec.SessionManagerGUI.HelpVM;
 
-using torneTec.SessionManager.Support;
 using torneTec.SessionManagerGUI.UserMessages;
-using torneTec.SessionManagerGUI.DdsVM;
 using torneTec.SessionManagerGUI.SupportWizardVM;
-using torneTec.Common.Linux;
-using torneTec.SessionManagerGUI.Executables;
-using torneTec.SessionManager.Validator;
-using torneTec.LicenseService;
-using torneTec.SessionManagerGUI.TreeViewModel;
 using torneTec.SessionManagerGUI.Validator;
 
 namespace torneTec.SessionManagerGUI.MainWindowVM

@@ -8,7 +8,6 @@ using torneTec.SessionManager;
 using torneTec.SessionManagerGUI.MatlabInstallationsView;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerInterfaces;
-using s = torneTec.SessionManagerGUI.Properties.Settings.Default;
 using torneTec.SessionManagerGUI.Validator;
 using torneTec.Common.Matlab;
 

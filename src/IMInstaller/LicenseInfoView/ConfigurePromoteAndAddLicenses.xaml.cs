@@ -1,4 +1,3 @@
-using torneTec;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.Utils;
 using torneTec.SessionManagerInterfaces;

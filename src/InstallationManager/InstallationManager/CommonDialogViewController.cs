@@ -6,8 +6,6 @@ using torneTec.SessionManagerInterfaces.Exceptions;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using torneTec.SessionManagerGUI.BusinessObjects;
-using torneTec.SessionManager.BusinessObjects.Interfaces;
 using DevExpress.Xpf.Grid;
 
 namespace torneTec.SessionManagerGUI.SessionManagerView

@@ -3,7 +3,10 @@ using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerInterfaces;
 using torneTec.SessionManagerInterfaces.Exceptions;
 using torneTec.SessionManager;
+using System.Collections.Generic;
 using System.Windows;
+using torneTec.SessionManagerGUI.Utils;
+using torneTec.SupportManager.Interfaces;
 
 namespace torneTec.SessionManagerGUI.SupportWizardVM
 {
@@ -31,5 +34,30 @@ namespace torneTec.SessionManagerGUI.SupportWizardVM
             }
             return true;
         }
-    }
+    
+        /// <summary>
+        /// Writes the MATLAB configuration paths into the log, then collects the support information.
+        /// </summary>
+        /// <param name="programFaultPath">A fault log file or folder to add, or empty.</param>
+        internal IList<ISupportInformationGroup> CollectSupportInformation(string programFaultPath)
+        {
+            new LogDumper(ApplicationState.Instance.SessionManager).WriteToLogFile();
+
+            List<string> additionalFiles = new List<string>();
+            if (!string.IsNullOrEmpty(programFaultPath))
+            {
+                additionalFiles.Add(programFaultPath);
+            }
+
+            return this.SupportManager.CollectSupportInformation(additionalFiles);
+        }
+
+        /// <summary>
+        /// Saves collected support information as a zip file.
+        /// </summary>
+        internal void SaveSupportInformation(IEnumerable<ISupportInformationGroup> information, string zipFile)
+        {
+            this.SupportManager.SaveAsZip(information, zipFile);
+        }
+}
 }

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Grid.TreeList;
 using torneTec.SessionManagerInterfaces;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.LicenseKeyStore;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.IO;
-using DevExpress.Xpf.Bars;
 using torneTec.SessionManagerGUI.FileAccessor;
 using System.Collections.ObjectModel;
 using torneTec.SessionManagerInterfaces;

@@ -1,5 +1,3 @@
-using torneTec.Runtime.InstallationInfo;
-using torneTec.ProductInstallation;
 
 namespace torneTec.SessionManagerGUI.SessionManagerView
 {

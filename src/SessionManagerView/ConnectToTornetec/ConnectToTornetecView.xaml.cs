@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using torneTec.SessionManagerGUI.TreeViewModel;
 using System;
 using torneTec.SessionManagerGUI.InstallationsVM;
 using System.ComponentModel;
@@ -8,19 +7,8 @@ using System.Runtime.CompilerServices;
 using torneTec.SessionManagerInterfaces;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI.UserMessages;
-using torneTec.SessionManagerGUI.AutomationIntegration;
-using torneTec.SessionManagerGUI.VersionTree;
-using d = torneTec.SessionManagerGUI.Properties.Settings.Default;
-using torneTec.SessionManagerGUI.TornetecDynamic;
 using System.ComponentModel.Design;
-using torneTec.SessionManagerGUI.TornetecClassic;
-using torneTec.SessionManagerGUI.HW;
-using LicBServerAccessor.Client;
-using torneTec.SessionManagerGUI.Licensing;
-using torneTec.SessionManagerGUI.SessionManagerView.CoSimToolbox;
 using torneTec.Common.Matlab;
-using torneTec.SessionManagerGUI.License;
-using torneTec.SessionManagerGUI.InstIntegrationVM;
 using torneTec.SessionManagerGUI.Validator;
 
 

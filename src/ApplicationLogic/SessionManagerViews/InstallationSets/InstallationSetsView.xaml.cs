@@ -11,7 +11,6 @@ namespace torneTec.SessionManagerGUI.SessionManagerView.InstallationSets
   using torneTec.SessionManagerGUI.InstallationsVM;
   using torneTec.SessionManagerGUI.SessionManagerView;
   using torneTec.SessionManagerGUI.UserMessages;
-  using torneTec.SessionManagerInterfaces.Hifsdk;
   using System.Windows.Data;
   using torneTec.SessionManagerInterfaces;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using torneTec.SessionManagerGUI.Inventory;
 using torneTec.SessionManagerGUI.LicenseBorrowing;
 using torneTec.SessionManagerGUI.UserMessages;
 

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
-using torneTec.Common;
 using torneTec.Common.Matlab;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.Validator;
 using torneTec.SessionManagerInterfaces;
-using torneTec.SessionManagerGUI.IntegrationData;
 
 namespace torneTec.SessionManagerGUI.MatlabInstallationsView
 {

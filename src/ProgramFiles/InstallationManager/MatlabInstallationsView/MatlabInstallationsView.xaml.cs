@@ -5,13 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using torneTec.SessionManager;
-using torneTec.SessionManagerGUI.IntegrationData;
-using torneTec.SessionManagerGUI.Modules;
 using torneTec.SessionManagerGUI.MatlabInstallationsVM;
 using torneTec.SessionManagerGUI.Properties;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.Validator;
-using torneTec.Common;
 
 namespace torneTec.SessionManagerGUI.MatlabInstallationsView
 {

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.IO;
-using torneTec.SessionManagerGUI.MyExtensions;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.FileAccessor;
-using torneTec.SessionManagerGUI.MyExtensions.DateTimeExtension;
-using torneTec.SessionManagerGUI.MyExtensions.Expressions;
-using torneTec.SessionManagerGUI.MyExtensions.StringExtension;
 
 namespace torneTec.SessionManagerGUI.LicenseInfoView
 {

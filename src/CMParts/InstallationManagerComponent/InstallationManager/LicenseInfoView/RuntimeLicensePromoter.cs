@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 
-using torneTec.SessionManagerGUI.Extensions;
 using torneTec.SessionManagerGUI.FileAccessor;
 using torneTec.SessionManagerGUI.LicenseKeyStore;
 using torneTec.SessionManagerGUI.UserMessages;

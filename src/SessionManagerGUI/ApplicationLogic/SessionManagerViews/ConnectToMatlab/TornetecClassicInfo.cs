@@ -2,7 +2,6 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 {
   using System;
   using System.ComponentModel;
-  using torneTec.Common;
   using torneTec.Common.Matlab;
   using torneTec.SessionManagerGUI.SessionManagerView.InstallationSets;
   using torneTec.SessionManagerInterfaces;
