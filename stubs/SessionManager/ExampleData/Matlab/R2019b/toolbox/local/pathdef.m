@@ -1,0 +1,1 @@
+% MATLAB local startup folder of this example MATLAB root.

@@ -1,0 +1,1 @@
+% torneTec MATLAB integration: runs the startup of the integrated torneTec installation sets.
