@@ -26,6 +26,8 @@ namespace torneTec.SessionManagerGUI.SessionManagerView.InstallationSets
       this.InitializeComponent();
 
       this.viewModel = ApplicationState.Instance.MainWindowViewModel.InstallationsVM;
+      this.listBoxInstallationSets.Items.Filter = this.InstallationSetFilter;
+      this.listBoxInstallationSets.Items.GroupDescriptions.Add(new PropertyGroupDescription("CategoryDisplayName"));
       // since there may be pending edits on a textbox, we can not use a binding
       //  (see https://connect.microsoft.com/VisualStudio/feedback/details/619630/updatesourcetrigger-textchanged-causes-error-when-window-is-closed-with-alt-f4
       //   for details)

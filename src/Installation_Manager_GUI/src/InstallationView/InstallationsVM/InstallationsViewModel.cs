@@ -472,7 +472,7 @@ namespace torneTec.SessionManagerGUI.InstallationsVM
                 if (value != isAppExtensionTabVisible)
                 {
                     isAppExtensionTabVisible = value;
-                    OnPropertyChanged("AppExtensionsVisibility");
+                    OnPropertyChanged("IsAppExtensionTabVisible");
                 }
             }
         }
@@ -485,7 +485,7 @@ namespace torneTec.SessionManagerGUI.InstallationsVM
                 if (value != isProductTabVisible)
                 {
                     isProductTabVisible = value;
-                    OnPropertyChanged("ProductVisibility");
+                    OnPropertyChanged("IsProductTabVisible");
                 }
             }
         }
