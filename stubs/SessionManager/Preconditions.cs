@@ -87,7 +87,7 @@ namespace torneTec.SessionManager
 
         public bool IsMatlabIntegrationWorkingProperly
         {
-            get { return !this.IsTornetecMatlabIntegrationRequired || (this.IsTornetecMatlabIntegrationInstalled && this.HasCurrentMatlabIntegrationWriteAccess); }
+            get { return this.HasCurrentMatlabIntegrationWriteAccess; }
         }
 
         public bool HasRestrictions
@@ -103,11 +103,18 @@ namespace torneTec.SessionManager
         public void Initialize(ISessionManager sessionManager, bool requestWriteAccess)
         {
             this.sessionManager = sessionManager;
+            string lockFile = Path.Combine(this.DataFolder, LockFileName);
+            if (this.writerLock != null && this.writerLock.Name != lockFile)
+            {
+                this.writerLock.Dispose();
+                this.writerLock = null;
+            }
+
             if (requestWriteAccess && this.writerLock == null)
             {
                 try
                 {
-                    this.writerLock = new FileStream(Path.Combine(this.DataFolder, LockFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    this.writerLock = new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
                 catch (IOException)
                 {
@@ -146,7 +153,7 @@ namespace torneTec.SessionManager
             this.Add(!this.HasCurrentMatlabIntegrationWriteAccess, "The MATLAB integration can't be modified.", "The MATLAB integration data can't be written.", "Please contact torneTec support.");
             this.Add(!this.CanModifyRuntimeLicenseFiles, "Runtime licences can't be modified.", "A runtime licence file can't be written.", "Start the Installation Manager as administrator.");
             this.Add(!this.CanModifyNetworkLicenseConfigFiles, "Network licences can't be configured.", "A network licence file can't be written.", "Start the Installation Manager as administrator.");
-            this.Add(!this.IsMatlabIntegrationWorkingProperly, "The MATLAB integration does not work properly.", "No MATLAB has the torneTec hook, or its data can't be written.", "Add the torneTec hook to a MATLAB installation on the MATLAB tab.");
+            this.Add(this.IsTornetecMatlabIntegrationRequired && !this.IsTornetecMatlabIntegrationInstalled, "Installation sets that depend on MATLAB can't be started from MATLAB.", "No MATLAB installation has the torneTec hook.", "Add the torneTec hook to a MATLAB installation on the MATLAB tab.");
         }
 
         private string DataFolder

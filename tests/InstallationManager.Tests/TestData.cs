@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI;
+using torneTec.SessionManagerGUI.Validator;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +22,7 @@ namespace InstallationManager.Tests
             {
                 this.Server = new InstallationSetServer(this.Folder);
                 ApplicationState.Instance.SessionManager = this.Server;
+                PreconditionValidator.Instance.Initialize(this.Server);
             }
         }
 

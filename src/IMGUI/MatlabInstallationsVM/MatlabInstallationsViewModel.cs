@@ -73,8 +73,8 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
             get { return currentMatlabPath; }
             set 
             {
-                // This is only executed if the entered path is an invalid one
-                if (!IsValidMatlabInstallationPath(value) && !string.IsNullOrWhiteSpace(value))
+                // The validation updates the status message; a valid path is kept too, so that Enter adds it
+                if (IsValidMatlabInstallationPath(value) || !string.IsNullOrWhiteSpace(value))
                 {
                     currentMatlabPath = value;
                     OnPropertyChanged("CurrentMatlabPath");
