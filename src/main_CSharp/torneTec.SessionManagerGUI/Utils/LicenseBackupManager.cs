@@ -74,7 +74,7 @@ namespace torneTec.SessionManagerGUI.Utils
 
             if (!success)
             {
-                uniqueName = String.Empty;
+                baselineName = String.Empty;
             }
 
             return baselineName;

@@ -146,6 +146,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore {
                 fz.RestoreDateTimeOnExtract = true;
                 string filter = null;
                 fz.ExtractZip(ZipFileName, LocalFullPath.Directory.FullName, filter);
+                this.Valid = true;
             } catch (Exception ex) {
                 UserMessages.MessageHandler.Instance.WriteExceptionToLog("Failed to unzip the keystoreitem.", ex, true);
                 this.Valid = false;
