@@ -57,6 +57,7 @@ namespace torneTec.SessionManagerGUI.Utils
                         {
                             DirectoryInfo timestampDir = licBackup.CreateSubdirectory(uniqueName);
                             SystemService.AddModifyRightForEveryone(timestampDir);
+                            backup.AddBackupLocationIfRequired(timestampDir);
                             if (licenseFileInfo.Exists)
                             {
                                 FileInfo newLicenseFileInfo = licenseFileInfo.CopyTo(Path.Combine(timestampDir.FullName, "license.dsp"), true);

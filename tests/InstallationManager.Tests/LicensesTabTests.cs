@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ICSharpCode.SharpZipLib.Zip;
+using torneTec.SessionManagerGUI;
+using torneTec.SessionManagerGUI.FileAccessor;
+using torneTec.SessionManagerGUI.LicenseInfoView;
+using torneTec.SessionManagerGUI.LicenseKeyStore;
+using torneTec.SessionManagerGUI.Utils;
+using Xunit;
+
+namespace InstallationManager.Tests
+{
+    // The handlers of LicenseInfoView name WPF types and can't run here; these tests go through the view models,
+    // file accessors, key store and baseline manager the handlers call.
+    public class LicensesTabTests
+    {
+        private static RuntimeLicenseViewModel Row(string name, string installation)
+        {
+            return RuntimeLicenseViewModel.Table.Single(r => r.LicenseName == name && r.InstSetDisplayName.StartsWith(installation + " ("));
+        }
+
+        [Fact]
+        public void RenewByFileReplacesAWeakerLicenseOfTheSameName()
+        {
+            using (TestData data = new TestData())
+            {
+                RuntimeLicenseViewModel.RefreshForRestore();
+                Directory.CreateDirectory(data.PathOf("renewal"));
+                string renewal = data.PathOf("renewal/license.dsp");
+                File.WriteAllLines(renewal, new[]
+                {
+                    "TL_Autosar: FULL, , , Autosar module, #W123456, 5.2",
+                    "TL_Autosar: FULL, , , Other dongle, #W999, 5.2",
+                });
+
+                Assert.True(RuntimeLicenseViewModel.RenewLicensesByFile(renewal));
+                RuntimeLicenseViewModel.TriggerUIUpdates();
+
+                string[] lines = File.ReadAllLines(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"));
+                Assert.Contains("TL_Autosar: FULL, , , Autosar module, #W123456, 5.2", lines);
+                Assert.DoesNotContain(lines, l => l.Contains("12/31/2099") || l.Contains("#W999"));
+            }
+        }
+
+        [Fact]
+        public void SelectedAndExpiredLicensesAreExcludedIncludedAndRemoved()
+        {
+            using (TestData data = new TestData())
+            {
+                string file = data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp");
+                RuntimeLicenseViewModel.RefreshForRestore();
+                RuntimeLicenseViewModel.SetIsSelectedForAll(false);
+                Row("TL_Free", "TargetLink 5.2").IsSelected = true;
+
+                RuntimeLicenseViewModel.DeActivateSelectedLicenses();
+                Assert.Contains("# TL_Free: FULL, , , Viewer, #F0, 5.2", File.ReadAllLines(file));
+                Assert.Equal("No", Row("TL_Free", "TargetLink 5.2").IsActive);
+                RuntimeLicenseViewModel.ActivateSelectedLicenses();
+                Assert.Equal("TL_Free: FULL, , , Viewer, #F0, 5.2", File.ReadAllLines(file)[0]);
+
+                RuntimeLicenseViewModel.RemoveSelectedLicenses();
+                RuntimeLicenseViewModel.RemoveExpiredLicenses();
+                string[] lines = File.ReadAllLines(file);
+                Assert.DoesNotContain(lines, l => l.StartsWith("TL_Free") || l.StartsWith("TL_Demo"));
+                Assert.Equal(3, lines.Length);
+                Assert.DoesNotContain(RuntimeLicenseViewModel.Table, r => r.LicenseName == "TL_Demo");
+            }
+        }
+
+        [Fact]
+        public void WibuLicensesAreAvailableOnlyWithTheirDongle()
+        {
+            using (TestData data = new TestData())
+            {
+                RuntimeLicenseViewModel.RefreshForRestore();
+                RuntimeLicenseViewModel.ComputeAvailableDongles();
+                RuntimeLicenseViewModel.RefreshAvailableDongles();
+
+                Assert.Equal("Yes", Row("RTI", "RCP and HIL 2024-B").IsLicenseAvailable);
+                Assert.Equal("No", Row("ConfigurationDesk", "RCP and HIL 2024-B").IsLicenseAvailable);
+                Assert.Equal("WIBU execution key not found or invalid.", Row("ConfigurationDesk", "RCP and HIL 2024-B").Note);
+                Assert.Equal("Yes", Row("TL_Free", "TargetLink 5.2").IsLicenseAvailable);
+                Assert.Equal("No", Row("TL_Network", "TargetLink 5.2").IsLicenseAvailable);
+                Assert.True(File.Exists(Path.Combine(ApplicationState.Instance.DemandSessionManagerTempFolder().FullName, "LicensingSnapshot.xml")));
+            }
+        }
+
+        [Fact]
+        public void BaselinesAreCreatedRestoredAndDeleted()
+        {
+            using (TestData data = new TestData())
+            {
+                Assert.True(ApplicationState.Instance.TryGetAppDataPath(out DirectoryInfo appData));
+                string file = data.PathOf("Sets/RCP_HIL_2024-B/Licenses/license.dsp");
+                string original = File.ReadAllText(file);
+                try
+                {
+                    LicenseBackupManager.Instance.Initialize();
+                    Thread.Sleep(1100);
+                    Assert.NotEqual(string.Empty, LicenseBackupManager.Instance.CreateBaseline("before the change", "test"));
+                    File.WriteAllText(file, "RTI: FULL, , , changed, #W123456, 7.4\n");
+
+                    LicenseBackupItem baseline = LicenseBackupManager.Instance.GetLicenseBackupItems().Single(b => b.Annotation == "before the change");
+                    Assert.True(LicenseBackupManager.Instance.Restore(baseline.TimeStamp));
+                    Assert.Equal(original, File.ReadAllText(file));
+                    Assert.False(baseline.CanUserDelete);
+
+                    LicenseBackupManager.Instance.SyncLicenseBackupWithDisk(new List<LicenseBackupItem>(), new List<LicenseBackupItem> { baseline });
+                    Assert.DoesNotContain(LicenseBackupManager.Instance.GetLicenseBackupItems(), b => b.Annotation == "before the change");
+                    Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(file), "LicBackup", baseline.UniqueName)));
+                }
+                finally
+                {
+                    Directory.Delete(Path.Combine(appData.FullName, "LicenseConfigBackup"), true);
+                }
+            }
+        }
+
+        [Fact]
+        public void KeyStoreClassifiesAddsExportsAndImportsFiles()
+        {
+            using (TestData data = new TestData())
+            {
+                KeyStore store = KeyStore.Instance;
+                store.Initialize();
+                SpinWait.SpinUntil(() => store.Initialized, 5000);
+                try
+                {
+                    store.Clear();
+                    string keys = data.PathOf("keys.dsp");
+                    File.WriteAllLines(keys, new[] { "; keys of 2024-B", "1202, 24.2, TargetLink, 5.2", "1202, 24.2, ConfigurationDesk, 7.4" });
+                    string zip = data.PathOf("disk.zip");
+                    new FastZip().CreateZip(zip, data.PathOf("Sets/TargetLink_5.2/Licenses"), false, null);
+
+                    KeyStoreItem keyFile = store.GetById(store.Add(keys, out bool duplicate));
+                    KeyStoreItem runtime = store.GetById(store.Add(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"), out duplicate));
+                    KeyStoreItem disk = store.GetById(store.Add(zip, out duplicate));
+                    store.Add(keys, out duplicate);
+
+                    Assert.True(duplicate);
+                    Assert.Equal(FileKind.KeyFile, keyFile.Kind);
+                    Assert.Equal(FileKind.RuntimeFile, runtime.Kind);
+                    Assert.True(runtime.Valid);
+                    Assert.Equal(FileKind.ZipFile, disk.Kind);
+                    Assert.True(disk.Valid);
+                    Assert.Equal(FileKind.RuntimeFile, disk.Children.Single().Kind);
+
+                    string export = data.PathOf("keystore.zip");
+                    new FastZip().CreateZip(export, store.KeyStoreRoot.FullName, true, null);
+                    store.Clear(keyFile);
+                    Assert.Null(store.GetById(keyFile.Uuid));
+
+                    Assert.True(store.ImportReplaceKeyStore(export));
+                    Assert.True(store.ReadKeystoreToCache());
+                    Assert.Equal(3, store.Items.Count);
+                    Assert.Equal(FileKind.KeyFile, store.GetById(keyFile.Uuid).Kind);
+                }
+                finally
+                {
+                    store.Clear();
+                }
+            }
+        }
+
+        [Fact]
+        public void KeyFilesAreMergedIntoOneKeysDsp()
+        {
+            using (TestData data = new TestData(false))
+            {
+                string first = data.PathOf("a.dsp");
+                string second = data.PathOf("b.dsp");
+                string merged = data.PathOf("keys.dsp");
+                File.WriteAllText(first, "1101, 23.1, TargetLink, 5.0\n");
+                File.WriteAllText(second, "1202, 24.2, ControlDesk, 7.9\n");
+
+                ReleasesAccessor.Instance.Initialize();
+                InstallationKeyFileAccessor accessor = new InstallationKeyFileAccessor();
+                Assert.True(accessor.Load(new List<string> { first, second }));
+                Assert.True(accessor.SaveAs(merged));
+
+                InstallationKeyFileAccessor reread = new InstallationKeyFileAccessor();
+                Assert.True(reread.TryLoad(merged));
+                Assert.Equal(new[] { "TargetLink", "ControlDesk" }, reread.KeyFileItems.Select(k => k.KeyName));
+                Assert.Equal(1202, reread.KeyFileItems[1].CdBuildNumber);
+                Assert.Equal("torneTec Release 2024-B", ReleasesAccessor.Instance.GetReleaseByCDBuildNumberAndVersion("1202", "24.2"));
+            }
+        }
+
+        [Fact]
+        public void NetworkLicenseServerIsReadAndWrittenBack()
+        {
+            using (TestData data = new TestData())
+            {
+                string licenseDat = data.PathOf("Sets/RCP_HIL_2024-B/Licenses/license.dat");
+                Assert.True(NetLicenseFileAccessor.Read(licenseDat, out string host, out string hostId, out string port));
+                Assert.Equal(("licserver.example.com", "ANY", "27000"), (host, hostId, port));
+
+                NetLicenseViewModel.Clear();
+                Assert.True(NetLicenseViewModel.ReadToCache(data.Server));
+                NetLicenseViewModel controlDesk = NetLicenseViewModel.Table.Single(n => n.InstallationName == "ControlDesk 2023-A");
+                Assert.True(controlDesk.IsNetworkLicense);
+                Assert.True(File.Exists(data.PathOf("Sets/ControlDesk_2023-A/Licenses/license.dat")));
+                Assert.True(NetLicenseViewModel.Table.Single(n => n.InstallationName == "RCP and HIL 2024-B").IsReadOnly);
+
+                controlDesk.IsSelected = true;
+                NetLicenseViewModel.SetLicServerAndPortForSelected("localhost", "27001");
+                Assert.True(NetLicenseFileAccessor.Read(data.PathOf("Sets/ControlDesk_2023-A/Licenses/license.dat"), out host, out hostId, out port));
+                Assert.Equal(("localhost", "27001"), (host, port));
+                Assert.True(File.Exists(data.PathOf("Sets/ControlDesk_2023-A/Licenses/license.dat.bak")));
+            }
+        }
+    }
+}
