@@ -170,7 +170,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
                 if (value != licenseName)
                 {
                     licenseName = value;
-                    this.OnPropertyChanged("LicenseName");
+                    this.OnPropertyChanged("Name");
                 }
             }
         }

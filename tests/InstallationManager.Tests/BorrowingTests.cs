@@ -2,16 +2,17 @@ using System;
 using System.IO;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.LicenseBorrowing;
+using torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing.Validator;
 using Xunit;
 
 namespace InstallationManager.Tests
 {
-    public class BorrowingConfigurationTests : IDisposable
+    public class BorrowingTests : IDisposable
     {
         private readonly string configFile;
         private readonly string exportFolder;
 
-        public BorrowingConfigurationTests()
+        public BorrowingTests()
         {
             Assert.True(ApplicationState.Instance.TryGetAppDataLicBFolder(out DirectoryInfo licB));
             this.configFile = Path.Combine(licB.FullName, "LicBConfiguration.xml");
@@ -82,5 +83,33 @@ namespace InstallationManager.Tests
             Assert.False(config.ImportConfigFromIni(ini, out message));
             Assert.False(File.Exists(this.configFile));
         }
-    }
+    
+        [Fact]
+        public void ValidatorChecksServerPortAndNotificationPeriod()
+        {
+            Assert.True(LicBorValidator.IsServerIpValid("127.0.0.1", out string message));
+            Assert.False(LicBorValidator.IsServerIpValid("0.0.0.0", out message));
+            Assert.Contains("0.0.0.0 is invalid", message);
+
+            Assert.True(LicBorValidator.IsServerPortValid("27000", out message));
+            Assert.False(LicBorValidator.IsServerPortValid("0", out message));
+            Assert.False(LicBorValidator.IsServerPortValid("64001", out message));
+            Assert.False(LicBorValidator.IsServerPortValid("port", out message));
+
+            Assert.True(LicBorValidator.IsNotificationPeriodValid("0", out message));
+            Assert.False(LicBorValidator.IsNotificationPeriodValid("-1", out message));
+            Assert.False(LicBorValidator.IsNotificationPeriodValid(" ", out message));
+        }
+
+        // Borrowing, returning and reading the borrowable licences are reached only behind the licence borrowing gate
+        // (the vendor's FlexNet DLL beside the program), which no test passes; the server ping and the local borrow
+        // state are reached before it.
+        [Fact]
+        public void ServerStandInRefusesTheConnection()
+        {
+            Assert.False(ApplicationState.Instance.IsConfiguredForLicenseBorrowing());
+            Assert.False(LicenseBorrowingServer.Instance.Connected("127.0.0.1", "27000"));
+            Assert.Empty(LicenseBorrowingServer.Instance.GetLocalBorrowingInfo());
+        }
+}
 }
