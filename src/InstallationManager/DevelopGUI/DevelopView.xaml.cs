@@ -111,18 +111,64 @@ namespace torneTec.SessionManagerGUI.DevelopGUI
 
         private void ButtonSetdSPACEPendingReboot_Click(object sender, RoutedEventArgs e)
         {
-
+            try
+            {
+                // this will throw an exception if you have not Admin privileges
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\torneTec\_PendingReboot"))
+                {
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageHandler.Instance.WriteExceptionToLog("Failed creating subkey.", ex, true);
+            }
         }
 
         private void ButtonExportPendingReboot_Click(object sender, RoutedEventArgs e)
         {
+            SaveFileDialog dialog = new SaveFileDialog();
+            dialog.Filter = Properties.Resources.Lic_TextFilesFilter;
+            dialog.FileName = "PendingFileRenameOperations.txt";
 
+            if (dialog.ShowDialog() == true)
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PendingRebootKey))
+                    {
+                        string[] operations = key == null ? null : key.GetValue(PendingRebootValue) as string[];
+                        File.WriteAllLines(dialog.FileName, operations ?? new string[0]);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    MessageHandler.Instance.WriteExceptionToLog("Failed exporting the pending file rename operations.", ex, true);
+                }
+            }
         }
 
         private void ButtonClearPendingReboot_Click(object sender, RoutedEventArgs e)
         {
-
+            try
+            {
+                // this will throw an exception if you have not Admin privileges
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PendingRebootKey, true))
+                {
+                    if (key != null)
+                    {
+                        key.DeleteValue(PendingRebootValue, false);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageHandler.Instance.WriteExceptionToLog("Failed deleting the pending file rename operations.", ex, true);
+            }
         }
+
+        private const string PendingRebootKey = @"SYSTEM\CurrentControlSet\Control\Session Manager";
+
+        private const string PendingRebootValue = "PendingFileRenameOperations";
 
         #endregion
     } // class

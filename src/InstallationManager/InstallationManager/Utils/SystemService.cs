@@ -229,6 +229,7 @@ namespace torneTec.SessionManagerGUI
                     Process process = new Process();
                     process.StartInfo.FileName = nameOfFile;
                     process.StartInfo.Arguments = arguments;
+                    process.StartInfo.UseShellExecute = true;
 
                     if (!String.IsNullOrWhiteSpace(workingDir))
                     {
@@ -255,6 +256,7 @@ namespace torneTec.SessionManagerGUI
                     Process process = new Process();
                     process.StartInfo.FileName = nameOfFile;
                     process.StartInfo.Arguments = arguments;
+                    process.StartInfo.UseShellExecute = true;
                     retVal = process.Start();
                 }
             }

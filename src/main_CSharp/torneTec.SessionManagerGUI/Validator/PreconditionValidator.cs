@@ -138,7 +138,7 @@ namespace torneTec.SessionManagerGUI.Validator
         {
             get
             {
-                return PreconditionRequest.Instance.HasRestrictions;
+                return this.restrictions.Count > 0;
             }
         }
 
@@ -146,7 +146,7 @@ namespace torneTec.SessionManagerGUI.Validator
         {
             get
             {
-                return PreconditionRequest.Instance.Restrictions;
+                return this.restrictions;
             }
         }
 

@@ -82,6 +82,7 @@ namespace torneTec.SessionManagerGUI.HelpVM {
         if (pArr.Length == 0) {
           Process p = new Process();
           p.StartInfo.FileName = relPath;
+          p.StartInfo.UseShellExecute = true;
           bool success = p.Start();
           if (!success)
             MessageHandler.Instance.WriteToLog(
@@ -100,7 +101,7 @@ namespace torneTec.SessionManagerGUI.HelpVM {
     private void OpenWeb(string uri) {
       try {
         if(!string.IsNullOrEmpty(uri)) {
-          Process.Start(new ProcessStartInfo(uri));
+          Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
         }
       }
       catch(System.Exception ex) {
