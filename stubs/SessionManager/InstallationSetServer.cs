@@ -389,55 +389,70 @@ namespace torneTec.SessionManager
         }
     }
 
-    internal class Product : IProduct
+    /// <summary>
+    /// An element of the data file with a unique and a display name.
+    /// </summary>
+    internal abstract class DataElement
     {
-        private readonly XElement element;
-        private readonly string root;
-
-        internal Product(XElement element, string root)
+        protected DataElement(XElement element, string root)
         {
-            this.element = element;
-            this.root = root;
+            this.Element = element;
+            this.Root = root;
         }
 
         public string UniqueName
         {
-            get { return (string)this.element.Attribute("UniqueName"); }
+            get { return (string)this.Element.Attribute("UniqueName"); }
         }
 
         public string DisplayName
         {
-            get { return (string)this.element.Attribute("DisplayName") ?? this.UniqueName; }
+            get { return (string)this.Element.Attribute("DisplayName") ?? this.UniqueName; }
+        }
+
+        protected XElement Element { get; private set; }
+
+        protected string Root { get; private set; }
+
+        protected string Text(string attribute)
+        {
+            return (string)this.Element.Attribute(attribute) ?? string.Empty;
+        }
+    }
+
+    internal class Product : DataElement, IProduct
+    {
+        internal Product(XElement element, string root)
+            : base(element, root)
+        {
         }
 
         public string Version
         {
-            get { return (string)this.element.Attribute("Version") ?? string.Empty; }
+            get { return this.Text("Version"); }
         }
 
         public bool DependsOnMatlab
         {
-            get { return (bool?)this.element.Attribute("DependsOnMatlab") ?? false; }
+            get { return (bool?)this.Element.Attribute("DependsOnMatlab") ?? false; }
         }
 
         public IEnumerable<IProductExtension> ProductExtensions
         {
-            get { return this.element.Elements("Extension").Select(e => new ProductExtension(e)).ToList(); }
+            get { return this.Element.Elements("Extension").Select(e => new ProductExtension(e)).ToList(); }
         }
 
         public string GetProductMatlabIntegrationFolder()
         {
-            return SessionManagerData.Resolve(this.root, (string)this.element.Attribute("MatlabIntegrationFolder")) ?? string.Empty;
+            return SessionManagerData.Resolve(this.Root, (string)this.Element.Attribute("MatlabIntegrationFolder")) ?? string.Empty;
         }
     }
 
-    internal class ProductExtension : IProductExtension
+    internal class ProductExtension : DataElement, IProductExtension
     {
-        private readonly XElement element;
-
         internal ProductExtension(XElement element)
+            : base(element, null)
         {
-            this.element = element;
         }
 
         public ExtensionKind Kind
@@ -445,55 +460,41 @@ namespace torneTec.SessionManager
             get
             {
                 ExtensionKind kind;
-                return Enum.TryParse((string)this.element.Attribute("Kind"), out kind) ? kind : ExtensionKind.ProductExtension;
+                return Enum.TryParse(this.Text("Kind"), out kind) ? kind : ExtensionKind.ProductExtension;
             }
         }
 
         public string Version
         {
-            get { return (string)this.element.Attribute("Version") ?? string.Empty; }
+            get { return this.Text("Version"); }
         }
 
         public int SubBuildVersion
         {
-            get { return (int?)this.element.Attribute("SubBuild") ?? 0; }
+            get { return (int?)this.Element.Attribute("SubBuild") ?? 0; }
         }
 
         public string IssueId
         {
-            get { return (string)this.element.Attribute("IssueId") ?? string.Empty; }
+            get { return this.Text("IssueId"); }
         }
     }
 
-    internal class AppExtension : IAppExtension
+    internal class AppExtension : DataElement, IAppExtension
     {
-        private readonly XElement element;
-        private readonly string root;
-
         internal AppExtension(XElement element, string root)
+            : base(element, root)
         {
-            this.element = element;
-            this.root = root;
-        }
-
-        public string UniqueName
-        {
-            get { return (string)this.element.Attribute("UniqueName"); }
-        }
-
-        public string DisplayName
-        {
-            get { return (string)this.element.Attribute("DisplayName") ?? this.UniqueName; }
         }
 
         public string Description
         {
-            get { return (string)this.element.Attribute("Description") ?? string.Empty; }
+            get { return this.Text("Description"); }
         }
 
         public string RootPath
         {
-            get { return SessionManagerData.Resolve(this.root, (string)this.element.Attribute("RootPath")); }
+            get { return SessionManagerData.Resolve(this.Root, (string)this.Element.Attribute("RootPath")); }
         }
 
         public Version Version
@@ -501,13 +502,13 @@ namespace torneTec.SessionManager
             get
             {
                 Version version;
-                return System.Version.TryParse((string)this.element.Attribute("Version"), out version) ? version : new Version(0, 0);
+                return System.Version.TryParse(this.Text("Version"), out version) ? version : new Version(0, 0);
             }
         }
 
         public IEnumerable<IAppExtensionApplication> Applications
         {
-            get { return this.element.Elements("Application").Select(a => (IAppExtensionApplication)new AppExtensionApplication((string)a.Attribute("DisplayName"))).ToList(); }
+            get { return this.Element.Elements("Application").Select(a => (IAppExtensionApplication)new AppExtensionApplication((string)a.Attribute("DisplayName"))).ToList(); }
         }
 
         private class AppExtensionApplication : IAppExtensionApplication
