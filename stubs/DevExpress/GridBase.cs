@@ -152,7 +152,6 @@ namespace DevExpress.Xpf.Grid
         public int FocusedRowHandle
         {
             get { return this.DataControl == null ? int.MinValue : this.DataControl.GetFocusedRowHandle(); }
-            set { this.DataControl?.SetFocusedRowHandle(value); }
         }
 
         internal virtual void RaiseShowingEditor(ShowingEditorEventArgs e)
@@ -256,14 +255,6 @@ namespace DevExpress.Xpf.Grid
         internal virtual int GetFocusedRowHandle()
         {
             return this.Grid.Items.IndexOf(this.Grid.CurrentItem);
-        }
-
-        internal virtual void SetFocusedRowHandle(int rowHandle)
-        {
-            if (rowHandle >= 0 && rowHandle < this.Grid.Items.Count)
-            {
-                this.CurrentItem = this.Grid.Items[rowHandle];
-            }
         }
 
         /// <summary>

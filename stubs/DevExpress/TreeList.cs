@@ -57,14 +57,6 @@ namespace DevExpress.Xpf.Grid
                 object row = this.DataControl == null ? null : this.DataControl.CurrentItem;
                 return row == null ? null : new TreeListNode() { Content = row };
             }
-
-            set
-            {
-                if (this.DataControl != null)
-                {
-                    this.DataControl.CurrentItem = value == null ? null : value.Content;
-                }
-            }
         }
 
         public void CollapseAllNodes()

@@ -356,11 +356,6 @@ namespace torneTec.SessionManager
             return this.IsLess("SYNECT", InstallationSetKind.Synect, "1.3");
         }
 
-        public override string ToString()
-        {
-            return this.DisplayName;
-        }
-
         private void OnPropertyChanged(string propertyName)
         {
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -29,11 +29,6 @@ namespace torneTec.SessionManager
             this.Reason = reason;
             this.Remedy = remedy;
         }
-
-        public override string ToString()
-        {
-            return this.Restriction + Environment.NewLine + this.Reason + Environment.NewLine + this.Remedy;
-        }
     }
 
     public class PreconditionRequest

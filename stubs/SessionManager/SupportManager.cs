@@ -195,11 +195,6 @@ namespace torneTec.SupportManager
             {
                 return new Item() { Name = Path.GetFileName(path), Value = path, FilePath = path };
             }
-
-            public override string ToString()
-            {
-                return this.Name + ": " + this.Value;
-            }
         }
 
         private class Category : ISupportInformationCategory
@@ -207,11 +202,6 @@ namespace torneTec.SupportManager
             public string Name { get; internal set; }
 
             public IList<ISupportInformationWrapper> Items { get; internal set; }
-
-            public override string ToString()
-            {
-                return this.Name;
-            }
         }
 
         private class Group : ISupportInformationGroup
@@ -229,11 +219,6 @@ namespace torneTec.SupportManager
             internal void Add(string name, params ISupportInformationWrapper[] items)
             {
                 this.Categories.Add(new Category() { Name = name, Items = items.ToList() });
-            }
-
-            public override string ToString()
-            {
-                return this.Name;
             }
         }
 
