@@ -37,6 +37,14 @@ namespace DevExpress.Xpf.Grid
         public object Row { get; internal set; }
     }
 
+    /// <summary>
+    /// What a column's cell template is given: the cell's row as RowData.Row.
+    /// </summary>
+    public class GridCellData
+    {
+        public RowData RowData { get; internal set; }
+    }
+
     public class CellValueChangedEventArgs : RoutedEventArgs
     {
         public object OldValue { get; set; }
@@ -136,6 +144,11 @@ namespace DevExpress.Xpf.Grid
         public static readonly DependencyProperty AllowEditingProperty = DependencyProperty.Register(
             "AllowEditing", typeof(bool), typeof(DataViewBase), new PropertyMetadata(true, OnLayoutChanged));
 
+        public DataViewBase()
+        {
+            this.IsEnabledChanged += (s, e) => this.DataControl?.ApplyViewEnabled();
+        }
+
         public DataControlBase DataControl { get; internal set; }
 
         public bool AllowEditing
@@ -146,7 +159,7 @@ namespace DevExpress.Xpf.Grid
 
         public RowData FocusedRowData
         {
-            get { return new RowData() { Row = this.DataControl == null ? null : this.DataControl.CurrentItem }; }
+            get { return new RowData() { Row = this.DataControl == null ? null : this.DataControl.EditRow ?? this.DataControl.CurrentItem }; }
         }
 
         public int FocusedRowHandle
@@ -228,6 +241,11 @@ namespace DevExpress.Xpf.Grid
 
         internal DataGrid Grid { get; private set; }
 
+        /// <summary>
+        /// Gets the row being edited while its editing events are raised.
+        /// </summary>
+        internal object EditRow { get; private set; }
+
         protected abstract IEnumerable<ColumnBase> ColumnObjects { get; }
 
         protected override int VisualChildrenCount
@@ -284,9 +302,14 @@ namespace DevExpress.Xpf.Grid
             this.RebuildColumns();
         }
 
+        internal void ApplyViewEnabled()
+        {
+            this.Grid.IsEnabled = this.View == null || this.View.IsEnabled;
+        }
+
         internal void RebuildColumns()
         {
-            object firstRow = this.Grid.Items.Count > 0 ? this.Grid.Items[0] : null;
+            object firstRow = this.FirstRow();
             this.columnsBuiltWithoutRows = firstRow == null;
             bool allowEditing = this.View == null || this.View.AllowEditing;
 
@@ -300,24 +323,26 @@ namespace DevExpress.Xpf.Grid
             {
                 ColumnBase column = entry.column;
                 DataGridColumn gridColumn;
-                Type type = PropertyTypeOf(firstRow, column.FieldName);
+                PropertyInfo property = PropertyOf(firstRow, column.FieldName);
+                Type type = property == null ? null : property.PropertyType;
+                bool readOnly = column.ReadOnly || !allowEditing || string.IsNullOrEmpty(column.FieldName) || (property != null && property.GetSetMethod() == null);
 
                 if (column.CellTemplate != null)
                 {
-                    gridColumn = new DataGridTemplateColumn() { CellTemplate = column.CellTemplate };
+                    gridColumn = new DataGridTemplateColumn() { CellTemplate = CellDataTemplate(column.CellTemplate) };
                 }
                 else if (type == typeof(bool) || type == typeof(bool?))
                 {
-                    gridColumn = new DataGridCheckBoxColumn() { Binding = CellBinding(column.FieldName), IsThreeState = type == typeof(bool?) };
+                    gridColumn = new DataGridCheckBoxColumn() { Binding = CellBinding(column.FieldName, readOnly), IsThreeState = type == typeof(bool?) };
                 }
                 else
                 {
-                    gridColumn = new DataGridTextColumn() { Binding = CellBinding(column.FieldName) };
+                    gridColumn = new DataGridTextColumn() { Binding = CellBinding(column.FieldName, readOnly) };
                 }
 
                 gridColumn.Header = column.Header ?? column.FieldName;
                 gridColumn.HeaderTemplate = column.HeaderTemplate;
-                gridColumn.IsReadOnly = column.ReadOnly || !allowEditing || string.IsNullOrEmpty(column.FieldName);
+                gridColumn.IsReadOnly = readOnly;
                 gridColumn.Width = double.IsNaN(column.Width) ? DataGridLength.Auto : new DataGridLength(column.Width);
                 gridColumn.SortMemberPath = column.FieldName;
                 DataGridColumnTag.Set(gridColumn, column);
@@ -328,7 +353,7 @@ namespace DevExpress.Xpf.Grid
         internal void ShowRows()
         {
             this.Grid.ItemsSource = this.RowsOf(this.ItemsSource);
-            if (this.columnsBuiltWithoutRows && this.Grid.Items.Count > 0)
+            if (this.columnsBuiltWithoutRows && this.FirstRow() != null)
             {
                 this.RebuildColumns();
             }
@@ -336,19 +361,57 @@ namespace DevExpress.Xpf.Grid
 
         internal static object GetFieldValue(object row, string fieldName)
         {
-            PropertyInfo property = row == null || fieldName == null ? null : row.GetType().GetProperty(fieldName);
+            PropertyInfo property = PropertyOf(row, fieldName);
             return property == null ? null : property.GetValue(row);
         }
 
-        private static Type PropertyTypeOf(object row, string fieldName)
+        private static PropertyInfo PropertyOf(object row, string fieldName)
         {
-            PropertyInfo property = row == null || fieldName == null ? null : row.GetType().GetProperty(fieldName);
-            return property == null ? null : property.PropertyType;
+            return row == null || fieldName == null ? null : row.GetType().GetProperty(fieldName);
         }
 
-        private static Binding CellBinding(string fieldName)
+        /// <summary>
+        /// Binds a cell to its field; a column that can't be edited binds one way, as WPF refuses a two-way binding
+        /// to a property without a public setter.
+        /// </summary>
+        private static Binding CellBinding(string fieldName, bool readOnly)
         {
-            return new Binding(fieldName ?? string.Empty) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
+            return new Binding(fieldName ?? string.Empty)
+            {
+                Mode = readOnly ? BindingMode.OneWay : BindingMode.TwoWay,
+                UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
+            };
+        }
+
+        /// <summary>
+        /// Shows a column's cell template with the cell data DevExpress gives it, whose RowData.Row is the row.
+        /// </summary>
+        private static DataTemplate CellDataTemplate(DataTemplate cellTemplate)
+        {
+            FrameworkElementFactory presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenter.SetValue(ContentPresenter.ContentTemplateProperty, cellTemplate);
+            presenter.SetBinding(ContentPresenter.ContentProperty, new Binding() { Converter = new CellDataConverter() });
+            return new DataTemplate() { VisualTree = presenter };
+        }
+
+        private object FirstRow()
+        {
+            return (this.ItemsSource as IEnumerable)?.Cast<object>().FirstOrDefault();
+        }
+
+        private void RaiseEditEvent(object row, ColumnBase column, Action raise)
+        {
+            this.EditRow = row;
+            this.CurrentColumn = column;
+            try
+            {
+                raise();
+            }
+            finally
+            {
+                this.EditRow = null;
+                this.CurrentColumn = this.Grid.CurrentColumn == null ? null : DataGridColumnTag.Get(this.Grid.CurrentColumn);
+            }
         }
 
         private void Grid_CurrentCellChanged(object sender, EventArgs e)
@@ -359,11 +422,11 @@ namespace DevExpress.Xpf.Grid
 
         private void Grid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
-            this.CurrentColumn = DataGridColumnTag.Get(e.Column);
+            ColumnBase column = DataGridColumnTag.Get(e.Column);
             ShowingEditorEventArgs args = this.CreateShowingEditorArgs();
-            this.View?.RaiseShowingEditor(args);
+            this.RaiseEditEvent(e.Row.Item, column, () => this.View?.RaiseShowingEditor(args));
             e.Cancel = args.Cancel;
-            this.editOldValue = GetFieldValue(e.Row.Item, this.CurrentColumn == null ? null : this.CurrentColumn.FieldName);
+            this.editOldValue = GetFieldValue(e.Row.Item, column == null ? null : column.FieldName);
         }
 
         private void Grid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
@@ -384,8 +447,11 @@ namespace DevExpress.Xpf.Grid
             }
 
             object oldValue = this.editOldValue;
-            this.View?.RaiseCellValueChanging(oldValue, newValue);
-            this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => this.View?.RaiseCellValueChanged(oldValue, newValue)));
+            object row = e.Row.Item;
+            ColumnBase column = DataGridColumnTag.Get(e.Column);
+            this.RaiseEditEvent(row, column, () => this.View?.RaiseCellValueChanging(oldValue, newValue));
+            this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(
+                () => this.RaiseEditEvent(row, column, () => this.View?.RaiseCellValueChanged(oldValue, newValue))));
         }
 
         protected virtual ShowingEditorEventArgs CreateShowingEditorArgs()
@@ -432,7 +498,21 @@ namespace DevExpress.Xpf.Grid
                 control.AddLogicalChild(newView);
             }
 
+            control.ApplyViewEnabled();
             control.RebuildColumns();
+        }
+
+        private class CellDataConverter : IValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            {
+                return new GridCellData() { RowData = new RowData() { Row = value } };
+            }
+
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            {
+                return Binding.DoNothing;
+            }
         }
 
         /// <summary>

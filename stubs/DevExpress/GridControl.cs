@@ -88,6 +88,11 @@ namespace DevExpress.Xpf.Grid
 
         public bool AutoWidth { get; set; }
 
+        /// <summary>
+        /// Gets or sets the style of the rows; as in DevExpress, its bindings see a RowData whose Row is the row's item.
+        /// </summary>
+        public Style RowStyle { get; set; }
+
         public void HideEditor()
         {
             this.DataControl?.Grid.CancelEdit();
@@ -100,6 +105,27 @@ namespace DevExpress.Xpf.Grid
         internal override void RaiseShowingEditor(ShowingEditorEventArgs e)
         {
             this.ShowingEditor?.Invoke(this, e);
+        }
+
+        internal void ApplyRowStyle(DataGridRow row)
+        {
+            if (this.RowStyle == null)
+            {
+                return;
+            }
+
+            RowData rowData = new RowData() { Row = row.Item };
+            foreach (Setter setter in this.RowStyle.Setters.OfType<Setter>())
+            {
+                if (setter.Value is Binding binding)
+                {
+                    BindingOperations.SetBinding(row, setter.Property, new Binding(binding.Path.Path) { Source = rowData, Converter = binding.Converter });
+                }
+                else
+                {
+                    row.SetValue(setter.Property, setter.Value);
+                }
+            }
         }
 
         internal override void RaiseCellValueChanging(object oldValue, object value)
@@ -115,7 +141,7 @@ namespace DevExpress.Xpf.Grid
 
     public class GridControl : DataControlBase
     {
-        private readonly HashSet<CollectionViewGroup> collapsedGroups = new HashSet<CollectionViewGroup>();
+        private readonly HashSet<object> collapsedGroups = new HashSet<object>();
         private CollectionViewGroup focusedGroup;
 
         public GridControl()
@@ -124,6 +150,7 @@ namespace DevExpress.Xpf.Grid
             this.Columns.CollectionChanged += this.ColumnsChanged;
             this.Grid.GroupStyle.Add(this.CreateGroupStyle());
             this.Grid.SelectionChanged += (s, e) => this.focusedGroup = null;
+            this.Grid.LoadingRow += (s, e) => (this.View as TableView)?.ApplyRowStyle(e.Row);
         }
 
         public ObservableCollection<GridColumn> Columns { get; }
@@ -172,7 +199,7 @@ namespace DevExpress.Xpf.Grid
         {
             foreach (CollectionViewGroup group in this.AllGroups())
             {
-                this.collapsedGroups.Add(group);
+                this.collapsedGroups.Add(group.Name);
             }
 
             this.Grid.Items.Refresh();
@@ -186,7 +213,7 @@ namespace DevExpress.Xpf.Grid
         public bool IsGroupRowExpanded(int rowHandle)
         {
             CollectionViewGroup group = this.GroupOf(rowHandle);
-            return group != null && !this.collapsedGroups.Contains(group);
+            return group != null && !this.collapsedGroups.Contains(group.Name);
         }
 
         public int GetRowHandleByVisibleIndex(int i)
@@ -308,7 +335,7 @@ namespace DevExpress.Xpf.Grid
             foreach (object item in items)
             {
                 handles.Add(this.HandleOf(item));
-                if (item is CollectionViewGroup group && !this.collapsedGroups.Contains(group))
+                if (item is CollectionViewGroup group && !this.collapsedGroups.Contains(group.Name))
                 {
                     this.AddVisible(group.Items, handles);
                 }
@@ -323,8 +350,8 @@ namespace DevExpress.Xpf.Grid
             FrameworkElementFactory expander = new FrameworkElementFactory(typeof(Expander));
             expander.SetBinding(Expander.HeaderProperty, new Binding("Name"));
             expander.SetBinding(Expander.IsExpandedProperty, new Binding() { Converter = new GroupExpandedConverter(this), Mode = BindingMode.OneTime });
-            expander.AddHandler(Expander.ExpandedEvent, new RoutedEventHandler((s, e) => this.collapsedGroups.Remove(((FrameworkElement)s).DataContext as CollectionViewGroup)));
-            expander.AddHandler(Expander.CollapsedEvent, new RoutedEventHandler((s, e) => this.collapsedGroups.Add(((FrameworkElement)s).DataContext as CollectionViewGroup)));
+            expander.AddHandler(Expander.ExpandedEvent, new RoutedEventHandler((s, e) => this.collapsedGroups.Remove(((CollectionViewGroup)((FrameworkElement)e.OriginalSource).DataContext).Name)));
+            expander.AddHandler(Expander.CollapsedEvent, new RoutedEventHandler((s, e) => this.collapsedGroups.Add(((CollectionViewGroup)((FrameworkElement)e.OriginalSource).DataContext).Name)));
             expander.AddHandler(UIElement.PreviewMouseDownEvent, new MouseButtonEventHandler((s, e) =>
             {
                 CollectionViewGroup group = ((FrameworkElement)s).DataContext as CollectionViewGroup;
@@ -358,7 +385,7 @@ namespace DevExpress.Xpf.Grid
 
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                return !this.owner.collapsedGroups.Contains(value as CollectionViewGroup);
+                return !this.owner.collapsedGroups.Contains(((CollectionViewGroup)value).Name);
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
