@@ -50,8 +50,8 @@ namespace torneTec.SessionManagerGUI
                 PreconditionValidator.Instance.Initialize(sessionManager);
                 LicenseBackupManager.Instance.Initialize();
                 ReleasesAccessor.Instance.Initialize();
-                KeyStore.Instance.Initialize();
                 new RuntimeLicenseFileNormalizer().NormalizeAllRuntimeLicenseFiles(sessionManager);
+                KeyStore.Instance.Initialize();
                 state.InitializeModels();
 
                 global::SessionManagerGUI.MainWindow mainWindow = new global::SessionManagerGUI.MainWindow();

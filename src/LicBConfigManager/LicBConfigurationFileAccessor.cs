@@ -144,7 +144,7 @@ namespace torneTec.SessionManagerGUI.LicBConfigManager
                         return false;
                     }
 
-                    read[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Replace("\\n", Environment.NewLine);
+                    read[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Trim().Replace("\\n", Environment.NewLine);
                 }
 
                 return this.Take(read, path, out message);

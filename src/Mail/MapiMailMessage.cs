@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Windows;
+using torneTec.SessionManagerGUI.UserMessages;
 
 namespace torneTec.SessionManagerGUI.Mail
 {
@@ -28,7 +30,7 @@ namespace torneTec.SessionManagerGUI.Mail
         public string Body { get; set; }
 
         /// <summary>
-        /// Opens the mail program with the message filled in.
+        /// Opens the mail program with the message filled in; a failure is logged and shown.
         /// </summary>
         public void ShowDialog()
         {
@@ -55,6 +57,15 @@ namespace torneTec.SessionManagerGUI.Mail
                 {
                     throw new InvalidOperationException("The mail program could not be opened (MAPI error " + error + ").");
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageHandler.Instance.WriteExceptionToLog("Method torneTec.SessionManagerGUI.Mail.MapiMailMessage.ShowDialog failed.", ex, true);
+                MessageHandler.Instance.WriteToLogAndDisplay(
+                    ex.Message,
+                    Properties.Resources.IM_CaptionInstallationManager,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
             finally
             {

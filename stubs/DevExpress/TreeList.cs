@@ -1,6 +1,7 @@
 // Stand-in for the DevExpress WPF TreeListControl (DevExpress.Xpf.Grid): the rows form a tree through
-// KeyFieldName/ParentFieldName (roots have no parent among the rows, e.g. -1); they are shown in tree order, children
-// indented under their parent and hidden while it is collapsed. The real DevExpress library can't be had here.
+// KeyFieldName/ParentFieldName (roots have no parent among the rows, e.g. -1); they are shown as flat rows in tree order,
+// each parent followed by its children, which are hidden while it is collapsed (a double click toggles it). The real
+// DevExpress library can't be had here.
 using System;
 using System.Collections;
 using System.Collections.Generic;

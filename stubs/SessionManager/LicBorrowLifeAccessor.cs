@@ -64,7 +64,7 @@ namespace torneTec.SessionManagerGUI.LicBServerAccessor
         public List<UserConfig> GetOverallUsageUsingLmstat(string licenseFile)
         {
             this.Refuse();
-            return new List<UserConfig>();
+            throw new InvalidOperationException(this.Error);
         }
 
         /// <summary>

@@ -62,7 +62,14 @@ namespace torneTec.SessionManager
             }
         }
 
-        public bool HasUserAdminRights { get; private set; }
+        /// <summary>
+        /// Gets a value indicating whether this process runs with administrator rights; computed when read, as the program
+        /// asks for it before the first Refresh.
+        /// </summary>
+        public bool HasUserAdminRights
+        {
+            get { return IsAdministrator(); }
+        }
 
         public bool HasGeneralWriteAccessRight { get; private set; }
 
@@ -129,7 +136,6 @@ namespace torneTec.SessionManager
             List<IInstallationSet> sets = this.sessionManager == null ? new List<IInstallationSet>() : this.sessionManager.InstallationSets.ToList();
             List<string> licenseFiles = sets.SelectMany(s => s.LicenseFilePaths).ToList();
 
-            this.HasUserAdminRights = IsAdministrator();
             this.HasGeneralWriteAccessRight = this.writerLock != null;
             this.HasCurrentInstallationWriteAccess = IsWritable(Path.Combine(dataFolder, InstallationSetServer.DataFileName));
             this.HasCurrentMatlabIntegrationWriteAccess = IsWritable(Path.Combine(dataFolder, MatlabIntegrationManager.DataFileName));

@@ -125,7 +125,7 @@ namespace torneTec.SupportManager
                 }
             }
 
-            Group logs = new Group("Log Files");
+            Group logs = new GeneralGroup("Log Files");
             logs.Add("Files", files.Distinct().Select(Item.OfFile).ToArray());
             groups.Add(logs);
             return groups;

@@ -29,7 +29,7 @@ namespace InstallationManager.Tests
 
                 var information = viewModel.CollectSupportInformation(faultLog);
                 Assert.IsAssignableFrom<IGeneralSupportInformation>(information[0]);
-                Assert.Equal(5, information.OfType<IInstallationSetSupportInformation>().Count());
+                Assert.Equal(6, information.OfType<IInstallationSetSupportInformation>().Count());
                 string zipFile = data.PathOf("support.zip");
                 viewModel.SaveSupportInformation(information, zipFile);
 

@@ -27,7 +27,7 @@ namespace InstallationManager.Tests
             {
                 ObservableCollection<InstallationSetInfo> infos = InfosOf(data.Server);
 
-                Assert.Equal(5, infos.Count);
+                Assert.Equal(6, infos.Count);
                 InstallationSetInfo targetLink = infos.Single(i => i.DisplayName == "TargetLink 5.2");
                 Assert.Equal("TargetLink", targetLink.CategoryDisplayName);
                 Assert.Equal("64 Bit", targetLink.Platform);

@@ -213,6 +213,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
                     if (matlabInstallServiceInstance.VerifyMatlabInstallation())
                     {
                         result = true;
+                        CurrentMatlabPathValidationStatusMessage = string.Empty;
                     }
                     else
                     {

@@ -34,7 +34,7 @@ namespace torneTec.SessionManagerGUI.SupportWizardVM
             }
             return true;
         }
-    
+
         /// <summary>
         /// Writes the MATLAB configuration paths into the log, then collects the support information.
         /// </summary>
@@ -59,5 +59,5 @@ namespace torneTec.SessionManagerGUI.SupportWizardVM
         {
             this.SupportManager.SaveAsZip(information, zipFile);
         }
-}
+    }
 }

@@ -2696,7 +2696,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                                     "Retrieving license data from the server...",
                                     (senderX, eX) =>
                                     {
-                                        success = FNLServerUsageInfoViewModel.RefreshTable();
+                                        success = FNLServerUsageInfoViewModel.RefreshTable() && success;
                                         StopProgressBar();
                                         ApplicationState.Instance.MainWindowViewModel.SetTabAccessibilityForAsyncLicenseActions(true);
                                         if (success)

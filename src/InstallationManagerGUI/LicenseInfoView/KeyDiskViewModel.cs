@@ -369,7 +369,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
         internal void SaveChangesToDisk()
         {
-            KeyStore.Instance.SaveToFile(Item);
+            KeyStore.Instance.SaveToFile(GetRoot(this).Item);
         }
 
         private static void AddToTable(KeyDiskViewModel kdvm)

@@ -151,14 +151,15 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
         }
 
         /// <summary>
-        /// Checks the server, port and warning interval entered; where they are valid they become the values to save.
+        /// Checks the server, port and warning interval entered; where they are valid they become the values to save,
+        /// else the stored values are taken again.
         /// </summary>
         public bool VerifyBeforeSaving(string server, string port, string mail, string warningDays)
         {
             StringBuilder errors = new StringBuilder();
             string message;
 
-            if (!LicBorValidator.IsServerIpValid(server, out message) || string.IsNullOrWhiteSpace(server))
+            if (!LicBorValidator.IsServerIpValid(server, out message))
             {
                 errors.AppendLine(message);
             }
@@ -176,6 +177,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
             if (errors.Length > 0)
             {
                 MessageHandler.Instance.WriteToLogAndDisplay(errors.ToString(), Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Stop);
+                this.InitalizeFromConfig();
                 return false;
             }
 
