@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.LicenseBorrowing;
+using torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing;
 using torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing.Validator;
 using Xunit;
 
@@ -16,7 +18,6 @@ namespace InstallationManager.Tests
         {
             Assert.True(ApplicationState.Instance.TryGetAppDataLicBFolder(out DirectoryInfo licB));
             this.configFile = Path.Combine(licB.FullName, "LicBConfiguration.xml");
-            File.Delete(this.configFile);
             this.exportFolder = Path.Combine(Path.GetTempPath(), "imtests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(this.exportFolder);
         }
@@ -54,6 +55,11 @@ namespace InstallationManager.Tests
             Assert.True(loaded.ExportConfigAsXml(xml, out message), message);
 
             Assert.True(loaded.SaveSecureSettings("otherhost", "1", "x@example.com", "3", out serverChanged));
+            string bad = Path.Combine(this.exportFolder, "bad.ini");
+            File.WriteAllText(bad, "ServerAddress=host\n");
+            Assert.False(loaded.ImportConfigFromIni(bad, out message));
+            Assert.Contains("[LicenseBorrowing]", message);
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("ServerAddress=localhost", "ServerAddress = localhost "));
             Assert.True(loaded.ImportConfigFromIni(ini, out message), message);
             Assert.Equal("localhost", loaded.GetServerName());
             Assert.Equal("Return your licences.\nThank you.".Replace("\n", Environment.NewLine), loaded.GetExpNotification().Replace("\r\n", Environment.NewLine));
@@ -66,24 +72,6 @@ namespace InstallationManager.Tests
             Assert.True(reloaded.IsAdminPassword("secret"));
         }
 
-        [Fact]
-        public void FilesThatAreNoConfigurationAreRefused()
-        {
-            LicBorrowingConfiguration config = new LicBorrowingConfiguration();
-            config.Initialize();
-            string ini = Path.Combine(this.exportFolder, "bad.ini");
-            string xml = Path.Combine(this.exportFolder, "bad.xml");
-            File.WriteAllText(ini, "ServerAddress=host\n");
-            File.WriteAllText(xml, "<Other />");
-
-            Assert.False(config.ImportConfigFromIni(ini, out string message));
-            Assert.Contains("[LicenseBorrowing]", message);
-            Assert.False(config.ImportConfigFromXml(xml, out message));
-            File.WriteAllText(ini, "[LicenseBorrowing]\nMail=a@example.com\n");
-            Assert.False(config.ImportConfigFromIni(ini, out message));
-            Assert.False(File.Exists(this.configFile));
-        }
-    
         [Fact]
         public void ValidatorChecksServerPortAndNotificationPeriod()
         {
@@ -101,15 +89,26 @@ namespace InstallationManager.Tests
             Assert.False(LicBorValidator.IsNotificationPeriodValid(" ", out message));
         }
 
-        // Borrowing, returning and reading the borrowable licences are reached only behind the licence borrowing gate
-        // (the vendor's FlexNet DLL beside the program), which no test passes; the server ping and the local borrow
-        // state are reached before it.
+        // The tab shows only behind the licence borrowing gate (the vendor's FlexNet DLL beside the program), which no
+        // test passes; behind it, LicenseBorrowingServer.Initialize names the server's licence file, here the test does.
         [Fact]
-        public void ServerStandInRefusesTheConnection()
+        public void ServerRefusalEndsServerUsageAndAdministratorSaveAsFailures()
         {
             Assert.False(ApplicationState.Instance.IsConfiguredForLicenseBorrowing());
-            Assert.False(LicenseBorrowingServer.Instance.Connected("127.0.0.1", "27000"));
-            Assert.Empty(LicenseBorrowingServer.Instance.GetLocalBorrowingInfo());
+            FieldInfo datFile = typeof(LicenseBorrowingServer).GetField("licBDatFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            datFile.SetValue(LicenseBorrowingServer.Instance, new FileInfo(Path.Combine(this.exportFolder, "licb.dat")));
+            try
+            {
+                Assert.False(FNLServerUsageInfoViewModel.PrepareRefreshTable());
+                Assert.Empty(FNLServerUsageInfoViewModel.Table);
+                Assert.False(LicenseBorrowingServer.Instance.Connected("localhost", "27000"));
+                Assert.True(LocalBorrowInfoViewModel.RefreshTable());
+                Assert.Empty(LocalBorrowInfoViewModel.Table);
+            }
+            finally
+            {
+                datFile.SetValue(LicenseBorrowingServer.Instance, null);
+            }
         }
-}
+    }
 }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.AppExtensionGUI;
@@ -30,6 +29,9 @@ namespace InstallationManager.Tests
                 var information = viewModel.CollectSupportInformation(faultLog);
                 Assert.IsAssignableFrom<IGeneralSupportInformation>(information[0]);
                 Assert.Equal(6, information.OfType<IInstallationSetSupportInformation>().Count());
+                ISupportInformationGroup logFiles = information.Last();
+                Assert.IsAssignableFrom<IGeneralSupportInformation>(logFiles);
+                Assert.Contains(logFiles.Categories.Single().Items, i => i.FilePath == faultLog);
                 string zipFile = data.PathOf("support.zip");
                 viewModel.SaveSupportInformation(information, zipFile);
 
@@ -58,26 +60,28 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
-        public void RestrictionsListTheLicenceFilesThatCannotBeWritten()
+        public void RestrictionsListTheValidatorsOwnRestriction()
         {
-            using (TestData data = new TestData(false))
+            using (TestData data = new TestData())
             {
-                string sets = data.PathOf(torneTec.SessionManager.InstallationSetServer.DataFileName);
-                XDocument document = XDocument.Load(sets);
-                document.Root.Elements("InstallationSet").Last().Element("LicenseFile").SetAttributeValue("Path", "Missing/license.dsp");
-                document.Save(sets);
-                torneTec.SessionManager.InstallationSetServer server = new torneTec.SessionManager.InstallationSetServer(data.Folder);
-                ApplicationState.Instance.SessionManager = server;
+                const string annotations = "The modification of an installation set's user annotation is disabled.";
+                Assert.True(ApplicationState.Instance.TryGetAppDataPath(out DirectoryInfo appData));
+                string moved = appData.FullName + ".moved";
+                Directory.Move(appData.FullName, moved);
+                try
+                {
+                    PreconditionValidator.Instance.Initialize(data.Server);
+                    Assert.True(PreconditionValidator.Instance.HasRestrictions);
+                    Assert.Contains(PreconditionValidator.Instance.Restrictions, r => r.Restriction == annotations);
+                    Assert.False(PreconditionValidator.Instance.AreUserAnnotationsModifyable);
+                }
+                finally
+                {
+                    Directory.Move(moved, appData.FullName);
+                }
 
-                PreconditionValidator.Instance.Initialize(server);
-
-                Assert.True(PreconditionValidator.Instance.HasRestrictions);
-                Assert.Contains(PreconditionValidator.Instance.Restrictions, r => r.Restriction == "Runtime licences can't be modified.");
-                Assert.True(PreconditionValidator.Instance.AreUserAnnotationsModifyable);
-
-                File.WriteAllText(sets, File.ReadAllText(sets).Replace("Missing/license.dsp", "Licenses/license.dsp"));
-                PreconditionValidator.Instance.Initialize(new torneTec.SessionManager.InstallationSetServer(data.Folder));
-                Assert.DoesNotContain(PreconditionValidator.Instance.Restrictions, r => r.Restriction == "Runtime licences can't be modified.");
+                PreconditionValidator.Instance.Initialize(data.Server);
+                Assert.DoesNotContain(PreconditionValidator.Instance.Restrictions, r => r.Restriction == annotations);
             }
         }
 

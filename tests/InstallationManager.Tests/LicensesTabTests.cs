@@ -120,24 +120,33 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
-        public void KeyStoreClassifiesAddsExportsAndImportsFiles()
+        public void StartedKeyStoreListsTheLicencesAndKeepsAnnotatesAndMergesFiles()
         {
             using (TestData data = new TestData())
             {
+                // App's start: the licence files are normalised, then the key store reads them on background workers.
+                RuntimeLicenseViewModel.Table.Clear();
+                NetLicenseViewModel.Clear();
+                ReleasesAccessor.Instance.Initialize();
+                Assert.True(new RuntimeLicenseFileNormalizer().NormalizeAllRuntimeLicenseFiles(data.Server));
                 KeyStore store = KeyStore.Instance;
                 store.Initialize();
-                SpinWait.SpinUntil(() => store.Initialized, 5000);
+                SpinWait.SpinUntil(() => store.Initialized && RuntimeLicenseViewModel.Table.Count == 10 && NetLicenseViewModel.Table.Count == 6, 5000);
+                Assert.Equal(10, RuntimeLicenseViewModel.Table.Count);
                 try
                 {
-                    store.Clear();
                     string keys = data.PathOf("keys.dsp");
                     File.WriteAllLines(keys, new[] { "; keys of 2024-B", "1202, 24.2, TargetLink, 5.2", "1202, 24.2, ConfigurationDesk, 7.4" });
+                    Directory.CreateDirectory(data.PathOf("other"));
+                    string otherKeys = data.PathOf("other/keys.dsp");
+                    File.WriteAllText(otherKeys, "1101, 23.1, ControlDesk, 7.9\n");
                     string zip = data.PathOf("disk.zip");
                     new FastZip().CreateZip(zip, data.PathOf("Sets/TargetLink_5.2/Licenses"), false, null);
 
                     KeyStoreItem keyFile = store.GetById(store.Add(keys, out bool duplicate));
                     KeyStoreItem runtime = store.GetById(store.Add(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"), out duplicate));
                     KeyStoreItem disk = store.GetById(store.Add(zip, out duplicate));
+                    KeyStoreItem other = store.GetById(store.Add(otherKeys, out duplicate));
                     store.Add(keys, out duplicate);
 
                     Assert.True(duplicate);
@@ -148,6 +157,27 @@ namespace InstallationManager.Tests
                     Assert.True(disk.Valid);
                     Assert.Equal(FileKind.RuntimeFile, disk.Children.Single().Kind);
 
+                    // MergeKeyDisk names WPF types; its first step merges the keys of the selected key files into keys.dsp.
+                    foreach (KeyStoreItem item in new[] { keyFile, disk, other })
+                    {
+                        KeyDiskViewModel.Add(item);
+                    }
+
+                    KeyDiskViewModel.Table.Single(k => k.Item == keyFile).IsSelected = true;
+                    KeyDiskViewModel.Table.Single(k => k.Item == other).IsSelected = true;
+                    DirectoryInfo mergeFolder = Directory.CreateDirectory(data.PathOf("merge"));
+                    object[] args = { mergeFolder, mergeFolder, null };
+                    Assert.True((bool)TestData.CallPrivate(typeof(KeyDiskViewModel), null, "MergeKeyFile", args));
+                    InstallationKeyFileAccessor merged = new InstallationKeyFileAccessor();
+                    Assert.True(merged.TryLoad(data.PathOf("merge/keys.dsp")));
+                    Assert.Equal(new[] { "TargetLink", "ConfigurationDesk", "ControlDesk" }, merged.KeyFileItems.Select(k => k.KeyName));
+                    Assert.Equal("torneTec Release 2024-B", KeyDiskViewModel.Table.Single(k => k.Item == keyFile).Releases);
+
+                    // The annotation of a file inside the zip is kept in the zip's item.
+                    KeyDiskViewModel child = KeyDiskViewModel.Table.Single(k => k.HasParent && k.Parent.Item == disk);
+                    child.Annotation = "inside the zip";
+                    child.SaveChangesToDisk();
+
                     string export = data.PathOf("keystore.zip");
                     new FastZip().CreateZip(export, store.KeyStoreRoot.FullName, true, null);
                     store.Clear(keyFile);
@@ -155,37 +185,16 @@ namespace InstallationManager.Tests
 
                     Assert.True(store.ImportReplaceKeyStore(export));
                     Assert.True(store.ReadKeystoreToCache());
-                    Assert.Equal(3, store.Items.Count);
+                    Assert.Equal(4, store.Items.Count);
                     Assert.Equal(FileKind.KeyFile, store.GetById(keyFile.Uuid).Kind);
+                    Assert.Equal(FileKind.ZipFile, store.GetById(disk.Uuid).Kind);
+                    Assert.Equal("inside the zip", store.GetById(disk.Uuid).Children.Single().Annotation);
                 }
                 finally
                 {
+                    KeyDiskViewModel.Table.Clear();
                     store.Clear();
                 }
-            }
-        }
-
-        [Fact]
-        public void KeyFilesAreMergedIntoOneKeysDsp()
-        {
-            using (TestData data = new TestData(false))
-            {
-                string first = data.PathOf("a.dsp");
-                string second = data.PathOf("b.dsp");
-                string merged = data.PathOf("keys.dsp");
-                File.WriteAllText(first, "1101, 23.1, TargetLink, 5.0\n");
-                File.WriteAllText(second, "1202, 24.2, ControlDesk, 7.9\n");
-
-                ReleasesAccessor.Instance.Initialize();
-                InstallationKeyFileAccessor accessor = new InstallationKeyFileAccessor();
-                Assert.True(accessor.Load(new List<string> { first, second }));
-                Assert.True(accessor.SaveAs(merged));
-
-                InstallationKeyFileAccessor reread = new InstallationKeyFileAccessor();
-                Assert.True(reread.TryLoad(merged));
-                Assert.Equal(new[] { "TargetLink", "ControlDesk" }, reread.KeyFileItems.Select(k => k.KeyName));
-                Assert.Equal(1202, reread.KeyFileItems[1].CdBuildNumber);
-                Assert.Equal("torneTec Release 2024-B", ReleasesAccessor.Instance.GetReleaseByCDBuildNumberAndVersion("1202", "24.2"));
             }
         }
 

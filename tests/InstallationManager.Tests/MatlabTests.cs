@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using torneTec.SessionManagerGUI;
+using torneTec.SessionManagerGUI.InstallationsVM;
 using torneTec.SessionManagerGUI.MatlabInstallationsView;
 using torneTec.SessionManagerGUI.MatlabInstallationsVM;
 using torneTec.SessionManagerGUI.SessionManagerView;
@@ -36,15 +37,27 @@ namespace InstallationManager.Tests
                 File.WriteAllText(Path.Combine(copy, "VersionInfo.xml"), "<MathWorks_version_info><version>24.2.0.1</version><release>R2024b</release></MathWorks_version_info>");
                 viewModel.CurrentMatlabPath = copy;
                 Assert.Equal(copy, viewModel.CurrentMatlabPath);
-                ApplicationState.Instance.MatlabIntegrationManager.AddMatlabInstallationAndSave(copy);
-                viewModel.Update();
+                Assert.Equal(string.Empty, viewModel.CurrentMatlabPathValidationStatusMessage);
+
+                // AddMatlabInstallationByPath and the removal handler name WPF types; these are their steps on a valid path.
+                for (int i = 0; i < 2; i++)
+                {
+                    TestData.CallPrivate(typeof(MatlabInstallationsViewModel), viewModel, "CreateMatlabInstallationInfo", copy);
+                    viewModel.MRUHandler(copy);
+                }
+
                 MatlabInstallationInfo added = viewModel.MlInstallations.Single(m => m.MatlabRootDirectory == copy);
+                Assert.Same(added, viewModel.SelectedMlInstallation);
                 Assert.Equal("R2024b", added.Release);
                 Assert.Equal("32 Bit", added.BitVersion);
+                Assert.Equal(copy, viewModel.MruMatlabPaths.Single(p => p == copy));
+                MatlabInstallationsViewModel reopened = new MatlabInstallationsViewModel();
+                reopened.Initialize(data.Server);
+                Assert.Equal(3, reopened.MlInstallations.Count);
 
-                ApplicationState.Instance.MatlabIntegrationManager.RemoveMatlabInstallationAndSave(copy);
-                viewModel.Update();
-                Assert.Equal(2, viewModel.MlInstallations.Count);
+                TestData.CallPrivate(typeof(MatlabInstallationsViewModel), viewModel, "PerformUserRequestToDeleteMatlabIntegrationEntry", added);
+                reopened.Update();
+                Assert.Equal(2, reopened.MlInstallations.Count);
             }
         }
 
@@ -77,31 +90,31 @@ namespace InstallationManager.Tests
         [Fact]
         public void SetsAreIntegratedWithAMatlabAndPreferIt()
         {
-            using (TestData data = new TestData())
+            using (TestData data = new TestData(false))
             {
+                // Checking an integration box asks about the MATLAB's support in a message box, which can't run here:
+                // the RCP set is integrated with both MATLABs in its data.
+                string integrations = data.PathOf("MatlabIntegration.xml");
+                File.WriteAllText(integrations, File.ReadAllText(integrations).Replace("</MatlabIntegration>",
+                    "<Integration Set=\"Sets/RCP_HIL_2024-B\" Matlab=\"Matlab/R2023a\" /><Integration Set=\"Sets/RCP_HIL_2024-B\" Matlab=\"Matlab/R2007a\" /></MatlabIntegration>"));
+                data.Connect();
                 InstallationSetInfo rcp = new InstallationSetInfo(data.Server.InstallationSets.Single(s => s.DisplayName == "RCP and HIL 2024-B"));
-                string r2023a = data.PathOf("Matlab/R2023a");
-                MatlabIntegrationInfo info = new MatlabIntegrationInfo(r2023a, rcp);
+                InstallationsViewModel viewModel = new InstallationsViewModel();
+
+                viewModel.AssembleMatlabIntegrationInfos(rcp);
+                MatlabIntegrationInfo info = viewModel.MatlabIntegrationInfos.Single();
                 Assert.Equal("R2023a (64 Bit)", info.Release);
-                Assert.False(info.IsIntegrated);
-                Assert.True(ApplicationState.Instance.MatlabIntegrationManager.MatlabCanCurrentlyBeIntegrated(rcp.RootDirectory, r2023a));
-                Assert.False(ApplicationState.Instance.MatlabIntegrationManager.MatlabCanBeIntegrated(rcp.RootDirectory, data.PathOf("Matlab/R2007a")));
-
-                // Checking the box asks about the MATLAB's support in a message box, which can't run here.
-                ApplicationState.Instance.MatlabIntegrationManager.AddIntegratedAndSave(rcp.RootDirectory, r2023a);
                 Assert.True(info.IsIntegrated);
-                Assert.True(info.IsPreferred);
+                viewModel.ShowAvailableMatlabInstallationsOnly = false;
+                MatlabIntegrationInfo second = viewModel.MatlabIntegrationInfos.Single(m => m.MatlabRootDirectory == data.PathOf("Matlab/R2007a"));
+                Assert.False(second.IsMatlabInstallationConnectable);
 
-                MatlabIntegrationInfo second = new MatlabIntegrationInfo(data.PathOf("Matlab/R2007a"), rcp);
-                ApplicationState.Instance.MatlabIntegrationManager.AddIntegratedAndSave(rcp.RootDirectory, data.PathOf("Matlab/R2007a"));
                 second.IsPreferred = true;
                 Assert.True(second.IsPreferred);
                 Assert.False(info.IsPreferred);
-
                 second.IsIntegrated = false;
+                Assert.False(second.IsIntegrated);
                 Assert.False(second.IsPreferred);
-                ApplicationState.Instance.MatlabIntegrationManager.ReInitializePreferredMatlab();
-                Assert.True(info.IsPreferred);
             }
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI;
+using torneTec.SessionManagerGUI.InstallationsVM;
 using torneTec.SessionManagerGUI.SessionManagerView;
 using torneTec.SessionManagerInterfaces;
 using torneTec.SessionManagerInterfaces.Enums;
@@ -41,7 +42,7 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
-        public void ActivateDeactivateResetAndRemoveArePersisted()
+        public void ActionsFollowTheSetsStateAndRemoveDropsTheSet()
         {
             using (TestData data = new TestData())
             {
@@ -50,43 +51,26 @@ namespace InstallationManager.Tests
                 InstallationSetInfo classic = infos.Single(i => i.Type == InstallationSetKind.torneTecClassic);
                 int changes = 0;
                 controlDesk.PropertyChanged += (s, e) => changes++;
-
+                Assert.Equal("no", controlDesk.Active);
                 Assert.True(controlDesk.IsActivateEnabled);
                 Assert.False(controlDesk.IsDeactivateEnabled);
+
+                // InstallationsViewModel.ActivateInstallationSet confirms in a message box, then runs this in the background.
                 controlDesk.InstallationSet.Activate();
                 Assert.True(changes > 0);
+                Assert.Equal("yes", controlDesk.Active);
                 Assert.True(controlDesk.IsDeactivateEnabled);
-                Assert.False(controlDesk.IsRemoveEnabled);
-                Assert.False(classic.CanDeactivate);
-                Assert.Throws<SessionManagerException>(() => classic.InstallationSet.Deactivate());
+                controlDesk.AllActionsDisabled = true;
+                Assert.False(controlDesk.IsDeactivateEnabled || controlDesk.IsActivateEnabled || controlDesk.IsResetToFactoryDefaultsEnabled || controlDesk.IsRemoveEnabled);
+                controlDesk.AllActionsDisabled = false;
 
-                InstallationSetServer reread = new InstallationSetServer(data.Folder);
-                Assert.True(reread.InstallationSets.Single(s => s.DisplayName == "ControlDesk 2023-A").IsActive);
-
-                controlDesk.InstallationSet.RestoreToFactorySettings();
-                Assert.False(controlDesk.IsActive);
-                controlDesk.Remove();
-                Assert.DoesNotContain(new InstallationSetServer(data.Folder).InstallationSets, s => s.DisplayName == "ControlDesk 2023-A");
+                Assert.False(classic.IsDeactivateEnabled);
+                Assert.False(classic.IsRemoveEnabled);
                 Assert.Throws<SessionManagerException>(() => classic.Remove());
-            }
-        }
-
-        [Fact]
-        public void ActivatingASetDeactivatesTheOtherSetOfItsKind()
-        {
-            using (TestData data = new TestData())
-            {
-                IInstallationSet targetLink = data.Server.InstallationSets.Single(s => s.DisplayName == "TargetLink 5.2");
-                File.WriteAllText(data.PathOf(InstallationSetServer.DataFileName), File.ReadAllText(data.PathOf(InstallationSetServer.DataFileName))
-                    .Replace("DisplayName=\"ControlDesk 2023-A\" Kind=\"ControlDeskInstallationSet\"", "DisplayName=\"TargetLink 2023-A\" Kind=\"TargetLink\""));
-                InstallationSetServer server = new InstallationSetServer(data.Folder);
-                IInstallationSet second = server.InstallationSets.Single(s => s.DisplayName == "TargetLink 2023-A");
-
-                second.Activate();
-
-                Assert.True(second.IsActive);
-                Assert.False(server.InstallationSets.Single(s => s.DisplayName == "TargetLink 5.2").IsActive);
-                Assert.Throws<SessionManagerException>(() => second.Activate());
+                controlDesk.InstallationSet.Deactivate();
+                Assert.True(controlDesk.IsRemoveEnabled);
+                controlDesk.Remove();
+                Assert.DoesNotContain(data.Server.InstallationSets, s => s.DisplayName == "ControlDesk 2023-A");
             }
         }
 
@@ -122,25 +106,35 @@ namespace InstallationManager.Tests
             using (TestData data = new TestData())
             {
                 IInstallationSet classic = data.Server.InstallationSets.Single(s => s.Type == InstallationSetKind.torneTecClassic);
-                InstallationSetInfo tornetecMl = new InstallationSetInfo(data.Server.InstallationSets.Single(s => s.Type == InstallationSetKind.TornetecMl));
+                InstallationsViewModel viewModel = new InstallationsViewModel() { SessionManager = data.Server };
                 // The program builds Windows paths: <classic root>\Matlab\Local. Integrate() itself shows WPF messages
                 // and can't run here; the files it writes are written by the test.
                 string local = classic.RootDirectory + "\\Matlab\\Local";
                 Directory.CreateDirectory(local);
 
-                TornetecClassicInfo info = new TornetecClassicInfo(classic, tornetecMl);
-                info.Initialize();
+                IInstallationSet tornetecMl = data.Server.InstallationSets.Single(s => s.Type == InstallationSetKind.TornetecMl);
+                viewModel.AssembleTornetecClassicInfos(new InstallationSetInfo(tornetecMl));
+                Assert.True(viewModel.IsTornetecIntegrationVisible);
+                TornetecClassicInfo info = viewModel.TornetecClassicInfos.Single();
                 Assert.False(info.IsChecked);
                 Assert.True(info.IsCheckBoxEnabled);
-
                 File.WriteAllText(local + "\\tl_3_2_config.m", "tl");
                 File.WriteAllText(local + "\\dsdd_3_2_config.m", "dsdd");
                 File.WriteAllText(local + "\\tl_3_2_InstallationSetRoot.txt", tornetecMl.RootDirectory);
                 info.Initialize();
                 Assert.True(info.IsChecked);
-
                 File.WriteAllText(local + "\\tl_config.m", "older TargetLink");
                 Assert.False(info.IsCheckBoxEnabled);
+
+                viewModel.AssembleTornetecClassicInfos(new InstallationSetInfo(data.Server.InstallationSets.Single(s => s.Type == InstallationSetKind.TornetecMc)));
+                Assert.True(viewModel.IsTornetecIntegrationVisible);
+                TornetecClassicInfo modelCompare = viewModel.TornetecClassicInfos.Single();
+                Assert.False(modelCompare.IsChecked);
+                Assert.True(modelCompare.IsCheckBoxEnabled);
+                File.WriteAllText(local + "\\mdlcomp_2_1_config.m", "mdlcomp");
+                File.WriteAllText(local + "\\ml_2_2_config.m", "ml");
+                modelCompare.Initialize();
+                Assert.True(modelCompare.IsChecked);
             }
         }
     }

@@ -28,7 +28,6 @@ namespace InstallationManager.Tests
             string file = Path.Combine(folder.FullName, IMConfigFileAccessor.FileName);
             try
             {
-                File.Delete(file);
                 Assert.False(new IMConfigFileAccessor().TryLoad(out IMConfiguration none));
                 Assert.False(none.ShowDevelopTab);
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.Validator;
@@ -20,15 +22,13 @@ namespace InstallationManager.Tests
             CopyFolder(Path.Combine(RepositoryRoot, "stubs", "SessionManager", "ExampleData"), this.Folder);
             if (connect)
             {
-                this.Server = new InstallationSetServer(this.Folder);
-                ApplicationState.Instance.SessionManager = this.Server;
-                PreconditionValidator.Instance.Initialize(this.Server);
+                this.Connect();
             }
         }
 
         internal string Folder { get; }
 
-        internal InstallationSetServer Server { get; }
+        internal InstallationSetServer Server { get; private set; }
 
         internal static string RepositoryRoot
         {
@@ -44,9 +44,27 @@ namespace InstallationManager.Tests
             }
         }
 
+        /// <summary>
+        /// Connects the program to the data as App does; a test that changes the data first connects afterwards.
+        /// </summary>
+        internal void Connect()
+        {
+            this.Server = new InstallationSetServer(this.Folder);
+            ApplicationState.Instance.SessionManager = this.Server;
+            PreconditionValidator.Instance.Initialize(this.Server);
+        }
+
         internal string PathOf(string relative)
         {
             return Path.Combine(this.Folder, relative.Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>
+        /// Calls a private step of a job whose own method names WPF types, which can't run here.
+        /// </summary>
+        internal static object CallPrivate(Type type, object target, string name, params object[] args)
+        {
+            return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
         }
 
         public void Dispose()
@@ -66,6 +84,48 @@ namespace InstallationManager.Tests
             {
                 CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
             }
+        }
+    }
+
+    /// <summary>
+    /// Keeps the tests off this machine's files: the temp folder and the user's data folder point into a folder the
+    /// tests make, and the program's %ProgramData%\torneTec folder is set aside while they run and put back afterwards.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+#pragma warning disable CA2255
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Initialize()
+        {
+            string temp = Path.Combine(Path.GetTempPath(), "imtests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(temp);
+            foreach (string variable in new[] { "TMPDIR", "TMP", "TEMP", "XDG_DATA_HOME" })
+            {
+                Environment.SetEnvironmentVariable(variable, temp);
+            }
+
+            string programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torneTec");
+            string aside = programData + ".imtests-" + Guid.NewGuid().ToString("N");
+            if (Directory.Exists(programData))
+            {
+                Directory.Move(programData, aside);
+            }
+
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                if (Directory.Exists(programData))
+                {
+                    Directory.Delete(programData, true);
+                }
+
+                if (Directory.Exists(aside))
+                {
+                    Directory.Move(aside, programData);
+                }
+
+                Directory.Delete(temp, true);
+            };
         }
     }
 }
