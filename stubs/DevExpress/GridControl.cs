@@ -385,7 +385,7 @@ namespace DevExpress.Xpf.Grid
 
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                return !this.owner.collapsedGroups.Contains(((CollectionViewGroup)value).Name);
+                return !(value is CollectionViewGroup group && this.owner.collapsedGroups.Contains(group.Name));
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
