@@ -89,7 +89,8 @@ namespace DevExpress.Xpf.Grid
         public bool AutoWidth { get; set; }
 
         /// <summary>
-        /// Gets or sets the style of the rows; as in DevExpress, its bindings see a RowData whose Row is the row's item.
+        /// Gets or sets the style of the rows; as in DevExpress, its bindings see a RowData whose Row is the row's item
+        /// (only setters with a binding are applied).
         /// </summary>
         public Style RowStyle { get; set; }
 
@@ -115,16 +116,9 @@ namespace DevExpress.Xpf.Grid
             }
 
             RowData rowData = new RowData() { Row = row.Item };
-            foreach (Setter setter in this.RowStyle.Setters.OfType<Setter>())
+            foreach (Setter setter in this.RowStyle.Setters.OfType<Setter>().Where(s => s.Value is Binding))
             {
-                if (setter.Value is Binding binding)
-                {
-                    BindingOperations.SetBinding(row, setter.Property, new Binding(binding.Path.Path) { Source = rowData, Converter = binding.Converter });
-                }
-                else
-                {
-                    row.SetValue(setter.Property, setter.Value);
-                }
+                BindingOperations.SetBinding(row, setter.Property, new Binding(((Binding)setter.Value).Path.Path) { Source = rowData });
             }
         }
 

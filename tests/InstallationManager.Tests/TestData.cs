@@ -100,7 +100,7 @@ namespace InstallationManager.Tests
         {
             string temp = Path.Combine(Path.GetTempPath(), "imtests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(temp);
-            foreach (string variable in new[] { "TMPDIR", "TMP", "TEMP", "XDG_DATA_HOME" })
+            foreach (string variable in new[] { "TMPDIR", "TMP", "XDG_DATA_HOME" })
             {
                 Environment.SetEnvironmentVariable(variable, temp);
             }
