@@ -1,7 +1,7 @@
 // Stand-in for the DevExpress WPF TreeListControl (DevExpress.Xpf.Grid): the rows form a tree through
 // KeyFieldName/ParentFieldName (roots have no parent among the rows, e.g. -1); they are shown as flat rows in tree order,
-// each parent followed by its children, which are hidden while it is collapsed (a double click toggles it). The real
-// DevExpress library can't be had here.
+// each parent followed by its children, which are hidden while it is collapsed (a double click that begins no cell
+// edit toggles it). The real DevExpress library can't be had here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using DevExpress.Data;
 
 namespace DevExpress.Xpf.Grid
@@ -102,7 +103,7 @@ namespace DevExpress.Xpf.Grid
             this.Columns = new ObservableCollection<TreeListColumn>();
             this.Columns.CollectionChanged += this.ColumnsChanged;
             this.Grid.RowHeaderWidth = 0;
-            this.Grid.MouseDoubleClick += (s, e) => this.Toggle(this.CurrentItem);
+            this.Grid.MouseDoubleClick += this.Grid_MouseDoubleClick;
         }
 
         public ObservableCollection<TreeListColumn> Columns { get; }
@@ -191,6 +192,20 @@ namespace DevExpress.Xpf.Grid
                 {
                     this.AddSubtree(key, children, keyField, rows, seen);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Expands or collapses the row, unless the double click began a cell edit: that edit ends as usual.
+        /// </summary>
+        private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            DataGridCell cell = this.Grid.CurrentColumn?.GetCellContent(this.CurrentItem)?.Parent as DataGridCell;
+            if (cell == null || !cell.IsEditing)
+            {
+                // the edit of the row's other cells ends first: the grid takes no new rows while a row is edited
+                this.Grid.CommitEdit(DataGridEditingUnit.Row, true);
+                this.Toggle(this.CurrentItem);
             }
         }
 

@@ -211,7 +211,7 @@ namespace torneTec.SessionManager
 
         public bool IsActive
         {
-            get { return (bool?)this.Element.Attribute("Active") ?? false; }
+            get { return this.IsAlwaysActive || ((bool?)this.Element.Attribute("Active") ?? false); }
         }
 
         public bool CanActivate
@@ -221,7 +221,7 @@ namespace torneTec.SessionManager
 
         public bool CanUserDeactivate
         {
-            get { return this.IsActive && ((bool?)this.Element.Attribute("UserDeactivatable") ?? true); }
+            get { return this.IsActive && !this.IsAlwaysActive && ((bool?)this.Element.Attribute("UserDeactivatable") ?? true); }
         }
 
         public bool CanRestoreToFactorySettings
@@ -231,7 +231,16 @@ namespace torneTec.SessionManager
 
         public bool CanRemove
         {
-            get { return !this.IsActive && ((bool?)this.Element.Attribute("Removable") ?? true); }
+            get { return (!this.IsActive || this.IsAlwaysActive) && ((bool?)this.Element.Attribute("Removable") ?? true); }
+        }
+
+        /// <summary>
+        /// Gets a value indicating whether the set is of a kind that is always active: TargetLink, ModelObjects and
+        /// DsRTLinuxTl sets can't be activated or deactivated.
+        /// </summary>
+        private bool IsAlwaysActive
+        {
+            get { return this.Type == InstallationSetKind.TargetLink || this.Type == InstallationSetKind.ModelObjects || this.Type == InstallationSetKind.DsRTLinuxTl; }
         }
 
         /// <summary>

@@ -46,7 +46,6 @@ namespace torneTec.SupportManager.Interfaces
 
     public interface IInstallationSetSupportInformation : ISupportInformationGroup
     {
-        string RootDirectory { get; }
     }
 }
 
@@ -95,7 +94,7 @@ namespace torneTec.SupportManager
 
             foreach (IInstallationSet set in this.sessionManager == null ? Enumerable.Empty<IInstallationSet>() : this.sessionManager.InstallationSets)
             {
-                Group group = new SetGroup(set.DisplayName, set.RootDirectory);
+                Group group = new SetGroup(set.DisplayName);
                 group.Add("Installation Set",
                     Item.Of("Root directory", set.RootDirectory),
                     Item.Of("Kind", set.Type.ToString()),
@@ -232,13 +231,10 @@ namespace torneTec.SupportManager
 
         private class SetGroup : Group, IInstallationSetSupportInformation
         {
-            internal SetGroup(string name, string rootDirectory)
+            internal SetGroup(string name)
                 : base(name)
             {
-                this.RootDirectory = rootDirectory;
             }
-
-            public string RootDirectory { get; private set; }
         }
     }
 }

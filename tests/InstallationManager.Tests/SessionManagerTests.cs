@@ -64,6 +64,11 @@ namespace InstallationManager.Tests
                 Assert.False(controlDesk.IsDeactivateEnabled || controlDesk.IsActivateEnabled || controlDesk.IsResetToFactoryDefaultsEnabled || controlDesk.IsRemoveEnabled);
                 controlDesk.AllActionsDisabled = false;
 
+                // A TargetLink set is always active, as its Active text shows: it is removed without being deactivated.
+                InstallationSetInfo targetLink = infos.Single(i => i.Type == InstallationSetKind.TargetLink);
+                Assert.False(targetLink.IsActivateEnabled || targetLink.IsDeactivateEnabled);
+                Assert.True(targetLink.IsRemoveEnabled);
+
                 Assert.False(classic.IsDeactivateEnabled);
                 Assert.False(classic.IsRemoveEnabled);
                 Assert.Throws<SessionManagerException>(() => classic.Remove());

@@ -16,6 +16,13 @@ namespace torneTec.SessionManagerGUI.DevelopGUI
     /// </summary>
     public partial class DevelopView : UserControl
     {
+        #region Fields
+
+        private const string PendingRebootKey = @"SYSTEM\CurrentControlSet\Control\Session Manager";
+        private const string PendingRebootValue = "PendingFileRenameOperations";
+
+        #endregion
+
         #region Constructors
 
         public DevelopView()
@@ -165,10 +172,6 @@ namespace torneTec.SessionManagerGUI.DevelopGUI
                 MessageHandler.Instance.WriteExceptionToLog("Failed deleting the pending file rename operations.", ex, true);
             }
         }
-
-        private const string PendingRebootKey = @"SYSTEM\CurrentControlSet\Control\Session Manager";
-
-        private const string PendingRebootValue = "PendingFileRenameOperations";
 
         #endregion
     } // class

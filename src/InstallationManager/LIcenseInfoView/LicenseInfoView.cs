@@ -2525,6 +2525,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         + " and port " + BorrowConfig.ServerPort + " is not reachable. Changes made to the configuration have not been saved.",
                         Properties.Resources.IM_CaptionInstallationManager,
                     MessageBoxButton.OK, MessageBoxImage.Stop);
+                    ResetToStoredValues();
                 }
             }
         }
@@ -2977,6 +2978,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         #region Helper Methods
         private void ResetToStoredValues()
         {
+            BorrowConfig.InitalizeFromConfig();
             textBoxLicBorFlexLMPort.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
             textBoxLicBorServerAddr.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
             textBoxLicBorMail.GetBindingExpression(TextBox.TextProperty).UpdateTarget();

@@ -151,8 +151,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
         }
 
         /// <summary>
-        /// Checks the server, port and warning interval entered; where they are valid they become the values to save,
-        /// else the stored values are taken again.
+        /// Checks the server, port and warning interval entered; where they are valid they become the values to save.
         /// </summary>
         public bool VerifyBeforeSaving(string server, string port, string mail, string warningDays)
         {
@@ -177,7 +176,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
             if (errors.Length > 0)
             {
                 MessageHandler.Instance.WriteToLogAndDisplay(errors.ToString(), Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Stop);
-                this.InitalizeFromConfig();
                 return false;
             }
 
