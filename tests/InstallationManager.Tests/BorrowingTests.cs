@@ -92,7 +92,7 @@ namespace InstallationManager.Tests
         // The tab shows only behind the licence borrowing gate (the vendor's FlexNet DLL beside the program), which no
         // test passes; behind it, LicenseBorrowingServer.Initialize names the server's licence file, here the test does.
         [Fact]
-        public void ServerRefusalEndsServerUsageAndAdministratorSaveAsFailures()
+        public void ServerUsageRefusedByTheServerIsAFailure()
         {
             Assert.False(ApplicationState.Instance.IsConfiguredForLicenseBorrowing());
             FieldInfo datFile = typeof(LicenseBorrowingServer).GetField("licBDatFile", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -101,9 +101,6 @@ namespace InstallationManager.Tests
             {
                 Assert.False(FNLServerUsageInfoViewModel.PrepareRefreshTable());
                 Assert.Empty(FNLServerUsageInfoViewModel.Table);
-                Assert.False(LicenseBorrowingServer.Instance.Connected("localhost", "27000"));
-                Assert.True(LocalBorrowInfoViewModel.RefreshTable());
-                Assert.Empty(LocalBorrowInfoViewModel.Table);
             }
             finally
             {

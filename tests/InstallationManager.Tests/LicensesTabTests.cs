@@ -15,8 +15,19 @@ namespace InstallationManager.Tests
 {
     // The handlers of LicenseInfoView name WPF types and can't run here; these tests go through the view models,
     // file accessors, key store and baseline manager the handlers call.
-    public class LicensesTabTests
+    public class LicensesTabTests : IDisposable
     {
+        public void Dispose()
+        {
+            KeyDiskViewModel.Table.Clear();
+            KeyStore.Instance.Clear();
+        }
+
+        private static KeyStoreItem AddToKeyStore(string path)
+        {
+            return KeyStore.Instance.GetById(KeyStore.Instance.Add(path, out bool duplicate));
+        }
+
         private static RuntimeLicenseViewModel Row(string name, string installation)
         {
             return RuntimeLicenseViewModel.Table.Single(r => r.LicenseName == name && r.InstSetDisplayName.StartsWith(installation + " ("));
@@ -120,81 +131,118 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
-        public void StartedKeyStoreListsTheLicencesAndKeepsAnnotatesAndMergesFiles()
+        public void LicencesAreReadAfterTheFilesAreNormalised()
         {
             using (TestData data = new TestData())
             {
-                // App's start: the licence files are normalised, then the key store reads them on background workers.
+                // App's start: the licence files are normalised, then KeyStore.Initialize reads them. Its first step
+                // makes the key store folder in %ProgramData%, so the test runs the steps that read the licences.
                 RuntimeLicenseViewModel.Table.Clear();
                 NetLicenseViewModel.Clear();
-                ReleasesAccessor.Instance.Initialize();
                 Assert.True(new RuntimeLicenseFileNormalizer().NormalizeAllRuntimeLicenseFiles(data.Server));
-                KeyStore store = KeyStore.Instance;
-                store.Initialize();
-                SpinWait.SpinUntil(() => store.Initialized && RuntimeLicenseViewModel.Table.Count == 10 && NetLicenseViewModel.Table.Count == 6, 5000);
+                Assert.True((bool)TestData.CallPrivate(typeof(KeyStore), KeyStore.Instance, "ReadRuntimeLicensesToCache"));
+                Assert.True((bool)TestData.CallPrivate(typeof(KeyStore), KeyStore.Instance, "ReadNetworkLicensesToCache"));
                 Assert.Equal(10, RuntimeLicenseViewModel.Table.Count);
-                try
+                Assert.Equal(6, NetLicenseViewModel.Table.Count);
+            }
+        }
+
+        [Fact]
+        public void KeyStoreTakesKeyRuntimeAndZipFilesOnce()
+        {
+            using (TestData data = new TestData())
+            {
+                string keys = data.PathOf("keys.dsp");
+                File.WriteAllText(keys, "1202, 24.2, TargetLink, 5.2\n");
+                string zip = data.PathOf("disk.zip");
+                new FastZip().CreateZip(zip, data.PathOf("Sets/TargetLink_5.2/Licenses"), false, null);
+
+                KeyStoreItem keyFile = AddToKeyStore(keys);
+                KeyStoreItem runtime = AddToKeyStore(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"));
+                KeyStoreItem disk = AddToKeyStore(zip);
+                KeyStore.Instance.Add(keys, out bool duplicate);
+
+                Assert.True(duplicate);
+                Assert.Equal(FileKind.KeyFile, keyFile.Kind);
+                Assert.Equal(FileKind.RuntimeFile, runtime.Kind);
+                Assert.True(runtime.Valid);
+                Assert.Equal(FileKind.ZipFile, disk.Kind);
+                Assert.True(disk.Valid);
+                Assert.Equal(FileKind.RuntimeFile, disk.Children.Single().Kind);
+            }
+        }
+
+        [Fact]
+        public void AnnotationOfAFileInsideAZipIsSavedWithTheZip()
+        {
+            using (TestData data = new TestData())
+            {
+                string zip = data.PathOf("disk.zip");
+                new FastZip().CreateZip(zip, data.PathOf("Sets/TargetLink_5.2/Licenses"), false, null);
+                KeyStoreItem disk = AddToKeyStore(zip);
+                KeyDiskViewModel.Add(disk);
+
+                KeyDiskViewModel child = KeyDiskViewModel.Table.Single(k => k.HasParent && k.Parent.Item == disk);
+                child.Annotation = "inside the zip";
+                child.SaveChangesToDisk();
+
+                Assert.True(KeyStore.Instance.ReadKeystoreToCache());
+                Assert.Equal("inside the zip", KeyStore.Instance.GetById(disk.Uuid).Children.Single().Annotation);
+            }
+        }
+
+        [Fact]
+        public void SelectedKeyFilesAreMergedIntoOneKeysDsp()
+        {
+            using (TestData data = new TestData())
+            {
+                ReleasesAccessor.Instance.Initialize();
+                string keys = data.PathOf("keys.dsp");
+                File.WriteAllLines(keys, new[] { "; keys of 2024-B", "1202, 24.2, TargetLink, 5.2", "1202, 24.2, ConfigurationDesk, 7.4" });
+                Directory.CreateDirectory(data.PathOf("other"));
+                string otherKeys = data.PathOf("other/keys.dsp");
+                File.WriteAllText(otherKeys, "1101, 23.1, ControlDesk, 7.9\n");
+                Directory.CreateDirectory(data.PathOf("unselected"));
+                File.WriteAllText(data.PathOf("unselected/keys.dsp"), "1101, 23.1, AutomationDesk, 6.9\n");
+                KeyStoreItem keyFile = AddToKeyStore(keys);
+                KeyStoreItem other = AddToKeyStore(otherKeys);
+                foreach (KeyStoreItem item in new[] { keyFile, other, AddToKeyStore(data.PathOf("unselected/keys.dsp")) })
                 {
-                    string keys = data.PathOf("keys.dsp");
-                    File.WriteAllLines(keys, new[] { "; keys of 2024-B", "1202, 24.2, TargetLink, 5.2", "1202, 24.2, ConfigurationDesk, 7.4" });
-                    Directory.CreateDirectory(data.PathOf("other"));
-                    string otherKeys = data.PathOf("other/keys.dsp");
-                    File.WriteAllText(otherKeys, "1101, 23.1, ControlDesk, 7.9\n");
-                    string zip = data.PathOf("disk.zip");
-                    new FastZip().CreateZip(zip, data.PathOf("Sets/TargetLink_5.2/Licenses"), false, null);
-
-                    KeyStoreItem keyFile = store.GetById(store.Add(keys, out bool duplicate));
-                    KeyStoreItem runtime = store.GetById(store.Add(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"), out duplicate));
-                    KeyStoreItem disk = store.GetById(store.Add(zip, out duplicate));
-                    KeyStoreItem other = store.GetById(store.Add(otherKeys, out duplicate));
-                    store.Add(keys, out duplicate);
-
-                    Assert.True(duplicate);
-                    Assert.Equal(FileKind.KeyFile, keyFile.Kind);
-                    Assert.Equal(FileKind.RuntimeFile, runtime.Kind);
-                    Assert.True(runtime.Valid);
-                    Assert.Equal(FileKind.ZipFile, disk.Kind);
-                    Assert.True(disk.Valid);
-                    Assert.Equal(FileKind.RuntimeFile, disk.Children.Single().Kind);
-
-                    // MergeKeyDisk names WPF types; its first step merges the keys of the selected key files into keys.dsp.
-                    foreach (KeyStoreItem item in new[] { keyFile, disk, other })
-                    {
-                        KeyDiskViewModel.Add(item);
-                    }
-
-                    KeyDiskViewModel.Table.Single(k => k.Item == keyFile).IsSelected = true;
-                    KeyDiskViewModel.Table.Single(k => k.Item == other).IsSelected = true;
-                    DirectoryInfo mergeFolder = Directory.CreateDirectory(data.PathOf("merge"));
-                    object[] args = { mergeFolder, mergeFolder, null };
-                    Assert.True((bool)TestData.CallPrivate(typeof(KeyDiskViewModel), null, "MergeKeyFile", args));
-                    InstallationKeyFileAccessor merged = new InstallationKeyFileAccessor();
-                    Assert.True(merged.TryLoad(data.PathOf("merge/keys.dsp")));
-                    Assert.Equal(new[] { "TargetLink", "ConfigurationDesk", "ControlDesk" }, merged.KeyFileItems.Select(k => k.KeyName));
-                    Assert.Equal("torneTec Release 2024-B", KeyDiskViewModel.Table.Single(k => k.Item == keyFile).Releases);
-
-                    // The annotation of a file inside the zip is kept in the zip's item.
-                    KeyDiskViewModel child = KeyDiskViewModel.Table.Single(k => k.HasParent && k.Parent.Item == disk);
-                    child.Annotation = "inside the zip";
-                    child.SaveChangesToDisk();
-
-                    string export = data.PathOf("keystore.zip");
-                    new FastZip().CreateZip(export, store.KeyStoreRoot.FullName, true, null);
-                    store.Clear(keyFile);
-                    Assert.Null(store.GetById(keyFile.Uuid));
-
-                    Assert.True(store.ImportReplaceKeyStore(export));
-                    Assert.True(store.ReadKeystoreToCache());
-                    Assert.Equal(4, store.Items.Count);
-                    Assert.Equal(FileKind.KeyFile, store.GetById(keyFile.Uuid).Kind);
-                    Assert.Equal(FileKind.ZipFile, store.GetById(disk.Uuid).Kind);
-                    Assert.Equal("inside the zip", store.GetById(disk.Uuid).Children.Single().Annotation);
+                    KeyDiskViewModel.Add(item);
                 }
-                finally
-                {
-                    KeyDiskViewModel.Table.Clear();
-                    store.Clear();
-                }
+
+                // MergeKeyDisk names WPF types; its first step merges the keys of the selected key files into keys.dsp.
+                KeyDiskViewModel.Table.Single(k => k.Item == keyFile).IsSelected = true;
+                KeyDiskViewModel.Table.Single(k => k.Item == other).IsSelected = true;
+                DirectoryInfo mergeFolder = Directory.CreateDirectory(data.PathOf("merge"));
+                object[] args = { mergeFolder, mergeFolder, null };
+                Assert.True((bool)TestData.CallPrivate(typeof(KeyDiskViewModel), null, "MergeKeyFile", args));
+                InstallationKeyFileAccessor merged = new InstallationKeyFileAccessor();
+                Assert.True(merged.TryLoad(data.PathOf("merge/keys.dsp")));
+                Assert.Equal(new[] { "TargetLink", "ConfigurationDesk", "ControlDesk" }, merged.KeyFileItems.Select(k => k.KeyName));
+                Assert.Equal("torneTec Release 2024-B", KeyDiskViewModel.Table.Single(k => k.Item == keyFile).Releases);
+            }
+        }
+
+        [Fact]
+        public void ImportedKeyStoreReplacesTheKeyStore()
+        {
+            using (TestData data = new TestData())
+            {
+                string keys = data.PathOf("keys.dsp");
+                File.WriteAllText(keys, "1202, 24.2, TargetLink, 5.2\n");
+                KeyStoreItem keyFile = AddToKeyStore(keys);
+
+                // KeyStore.Export names WPF types; the export is the zip of the key store folder.
+                string export = data.PathOf("keystore.zip");
+                new FastZip().CreateZip(export, KeyStore.Instance.KeyStoreRoot.FullName, true, null);
+                AddToKeyStore(data.PathOf("Sets/TargetLink_5.2/Licenses/license.dsp"));
+                KeyStore.Instance.Clear(keyFile);
+
+                Assert.True(KeyStore.Instance.ImportReplaceKeyStore(export));
+                Assert.True(KeyStore.Instance.ReadKeystoreToCache());
+                Assert.Equal(FileKind.KeyFile, KeyStore.Instance.Items.Single().Kind);
+                Assert.Equal(keyFile.Uuid, KeyStore.Instance.Items.Single().Uuid);
             }
         }
 

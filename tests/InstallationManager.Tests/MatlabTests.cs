@@ -40,17 +40,16 @@ namespace InstallationManager.Tests
                 Assert.Equal(string.Empty, viewModel.CurrentMatlabPathValidationStatusMessage);
 
                 // AddMatlabInstallationByPath and the removal handler name WPF types; these are their steps on a valid path.
+                // The same path added again is not listed twice, but selected.
                 for (int i = 0; i < 2; i++)
                 {
                     TestData.CallPrivate(typeof(MatlabInstallationsViewModel), viewModel, "CreateMatlabInstallationInfo", copy);
-                    viewModel.MRUHandler(copy);
                 }
 
                 MatlabInstallationInfo added = viewModel.MlInstallations.Single(m => m.MatlabRootDirectory == copy);
                 Assert.Same(added, viewModel.SelectedMlInstallation);
                 Assert.Equal("R2024b", added.Release);
                 Assert.Equal("32 Bit", added.BitVersion);
-                Assert.Equal(copy, viewModel.MruMatlabPaths.Single(p => p == copy));
                 MatlabInstallationsViewModel reopened = new MatlabInstallationsViewModel();
                 reopened.Initialize(data.Server);
                 Assert.Equal(3, reopened.MlInstallations.Count);

@@ -28,8 +28,8 @@ namespace InstallationManager.Tests
             string file = Path.Combine(folder.FullName, IMConfigFileAccessor.FileName);
             try
             {
-                Assert.False(new IMConfigFileAccessor().TryLoad(out IMConfiguration none));
-                Assert.False(none.ShowDevelopTab);
+                ApplicationState.Instance.EvalIMConfig();
+                Assert.False(ApplicationState.Instance.ShowDevelopTab);
 
                 File.WriteAllText(file, "<IMConfiguration ShowDevelopTab=\"true\" ShowLogFile=\"true\" />");
                 ApplicationState.Instance.EvalIMConfig();

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using torneTec.SessionManager;
 using torneTec.SessionManagerGUI;
+using torneTec.SessionManagerGUI.LicenseKeyStore;
 using torneTec.SessionManagerGUI.Validator;
 using Xunit;
 
@@ -88,8 +89,8 @@ namespace InstallationManager.Tests
     }
 
     /// <summary>
-    /// Keeps the tests off this machine's files: the temp folder and the user's data folder point into a folder the
-    /// tests make, and the program's %ProgramData%\torneTec folder is set aside while they run and put back afterwards.
+    /// Keeps the tests off this machine's files: the temp folder, the user's data folder and the program's own data
+    /// and key store folders point into a folder the tests make; %ProgramData% is left as it is.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -105,27 +106,10 @@ namespace InstallationManager.Tests
                 Environment.SetEnvironmentVariable(variable, temp);
             }
 
-            string programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torneTec");
-            string aside = programData + ".imtests-" + Guid.NewGuid().ToString("N");
-            if (Directory.Exists(programData))
-            {
-                Directory.Move(programData, aside);
-            }
-
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                if (Directory.Exists(programData))
-                {
-                    Directory.Delete(programData, true);
-                }
-
-                if (Directory.Exists(aside))
-                {
-                    Directory.Move(aside, programData);
-                }
-
-                Directory.Delete(temp, true);
-            };
+            typeof(ApplicationState).GetField("appDataFolder", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(ApplicationState.Instance, Directory.CreateDirectory(Path.Combine(temp, "Data")));
+            typeof(KeyStore).GetProperty("KeyStoreRoot").SetValue(KeyStore.Instance, Directory.CreateDirectory(Path.Combine(temp, "LicenseKeyStore")));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(temp, true);
         }
     }
 }
