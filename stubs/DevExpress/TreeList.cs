@@ -203,8 +203,6 @@ namespace DevExpress.Xpf.Grid
             DataGridCell cell = this.Grid.CurrentColumn?.GetCellContent(this.CurrentItem)?.Parent as DataGridCell;
             if (cell == null || !cell.IsEditing)
             {
-                // the edit of the row's other cells ends first: the grid takes no new rows while a row is edited
-                this.Grid.CommitEdit(DataGridEditingUnit.Row, true);
                 this.Toggle(this.CurrentItem);
             }
         }

@@ -2525,7 +2525,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         + " and port " + BorrowConfig.ServerPort + " is not reachable. Changes made to the configuration have not been saved.",
                         Properties.Resources.IM_CaptionInstallationManager,
                     MessageBoxButton.OK, MessageBoxImage.Stop);
-                    ResetToStoredValues();
                 }
             }
         }
