@@ -433,6 +433,12 @@ namespace DevExpress.Xpf.Grid
         {
             if (e.EditAction != DataGridEditAction.Commit)
             {
+                // The cell binding wrote each keystroke into the row; a cancelled edit leaves the row as the edit found it.
+                if (e.Column is DataGridBoundColumn)
+                {
+                    PropertyOf(e.Row.Item, DataGridColumnTag.Get(e.Column)?.FieldName)?.SetValue(e.Row.Item, this.editOldValue);
+                }
+
                 return;
             }
 

@@ -92,11 +92,6 @@ namespace torneTec.SessionManager
             get { return this.HasCurrentMatlabIntegrationWriteAccess; }
         }
 
-        public bool HasRestrictions
-        {
-            get { return this.Restrictions.Count > 0; }
-        }
-
         public ObservableCollection<RestrictionItem> Restrictions { get; private set; }
 
         /// <summary>
