@@ -45,11 +45,14 @@ namespace torneTec.SessionManagerGUI.OS
         {
             get
             {
-                return this.RunningListedPrograms()
+                List<Process> processes = this.RunningListedPrograms();
+                List<string> names = processes
                     .Where(p => p.MainWindowHandle != IntPtr.Zero)
                     .Select(p => p.ProcessName)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
+                processes.ForEach(p => p.Dispose());
+                return names;
             }
         }
 
@@ -73,8 +76,9 @@ namespace torneTec.SessionManagerGUI.OS
         public bool KillConflictingGuilessPrograms()
         {
             bool allEnded = true;
+            List<Process> processes = this.RunningListedPrograms();
 
-            foreach (Process process in this.RunningListedPrograms().Where(p => p.MainWindowHandle == IntPtr.Zero))
+            foreach (Process process in processes.Where(p => p.MainWindowHandle == IntPtr.Zero))
             {
                 try
                 {
@@ -88,10 +92,11 @@ namespace torneTec.SessionManagerGUI.OS
                 }
             }
 
+            processes.ForEach(p => p.Dispose());
             return allEnded;
         }
 
-        private IEnumerable<Process> RunningListedPrograms()
+        private List<Process> RunningListedPrograms()
         {
             return this.executables.SelectMany(Process.GetProcessesByName).ToList();
         }

@@ -108,6 +108,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
     {
         private IInstallationSet instSetTornetec;
         private string tlRoot;
+        private string refusalReasons;
         /// <summary>
         /// Gets or sets the installation set for which the torneTec Classic integration is modified.
         /// </summary>
@@ -155,13 +156,18 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         WriteInstallationSetRoot(configPath + "\\tl_3_2_InstallationSetRoot.txt", TargetLinkRoot);
                     }
                 }//try
-                catch
+                catch (Exception ex)
                 {
+                    MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.Msg_Base + Environment.NewLine + ex.Message,
+                                                                    Properties.Resources.IM_CaptionInstallationManager,
+                                                                    MessageBoxButton.OK,
+                                                                    MessageBoxImage.Error,
+                                                                    true);
                 }//catch
             }//if
             else
             {
-                MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.Info_CannotModifyTornetecClassic,
+                MessageHandler.Instance.WriteToLogAndDisplay(refusalReasons,
                                                                 Properties.Resources.IM_CaptionInstallationManager,
                                                                 MessageBoxButton.OK,
                                                                 MessageBoxImage.Information,
@@ -177,9 +183,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 fi.Delete();
             }
 
-            System.IO.StreamWriter sw = fi.AppendText();
-            sw.Write(instSetRoot);
-            sw.Close();
+            using (System.IO.StreamWriter sw = fi.AppendText())
+            {
+                sw.Write(instSetRoot);
+            }
         }
 
         private void CreateConfigFile(string fileContent, string rootDir, string configPath)
@@ -190,9 +197,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 fi.Delete();
             }
 
-            System.IO.StreamWriter sw = fi.AppendText();
-            sw.Write(fileContent.Replace("§§§", rootDir));
-            sw.Close();
+            using (System.IO.StreamWriter sw = fi.AppendText())
+            {
+                sw.Write(fileContent.Replace("§§§", rootDir));
+            }
         }
 
         /// <summary>
@@ -265,13 +273,18 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         fiIstRoot.Delete();
                     }//if
                 }//try
-                catch
+                catch (Exception ex)
                 {
+                    MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.Msg_Base + Environment.NewLine + ex.Message,
+                                                                    Properties.Resources.IM_CaptionInstallationManager,
+                                                                    MessageBoxButton.OK,
+                                                                    MessageBoxImage.Error,
+                                                                    true);
                 }//catch
             }//if
             else
             {
-                MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.Info_CannotModifyTornetecClassic, 
+                MessageHandler.Instance.WriteToLogAndDisplay(refusalReasons,
                                                                 Properties.Resources.IM_CaptionInstallationManager,
                                                                 MessageBoxButton.OK,
                                                                 MessageBoxImage.Information,
@@ -354,6 +367,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 retVal = false;
             }//catch
 
+            refusalReasons = sb.ToString();
             return retVal;
         }
 

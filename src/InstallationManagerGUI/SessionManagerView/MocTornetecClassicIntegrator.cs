@@ -12,6 +12,11 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 	public class MocTornetecClassicIntegrator : ITornetecClassicIntegrator
 	{
 		/// <summary>
+		/// The reasons why the last check refused to modify the torneTec classic installation.
+		/// </summary>
+		private string refusalReasons;
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="MocTornetecClassicIntegrator"/> class.
 		/// </summary>
 		/// <param name="tornetec">The tornetec.</param>
@@ -40,7 +45,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 		{
 			if (!this.CanModifyTornetecClassicAccordingly())
 			{
-				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(Resources.Info_CannotModifyTornetecClassic, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
+				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(this.refusalReasons, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
 				return;
 			}
 
@@ -56,8 +61,9 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 					this.CreateConfigFile(Resources.mlcon_2_2_config, this.MocRoot, sConfigPath + "\\ml_2_2_config.m");
 				}
 			}
-			catch
+			catch (System.Exception ex)
 			{
+				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(Resources.Msg_Base + System.Environment.NewLine + ex.Message, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
 			}
 		}
 
@@ -75,9 +81,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 				configFile.Delete();
 			}
 
-			var sw = configFile.AppendText();
-			sw.Write(fileContent.Replace("§§§", rootDir));
-			sw.Close();
+			using (var sw = configFile.AppendText())
+			{
+				sw.Write(fileContent.Replace("§§§", rootDir));
+			}
 		}
 
 		/// <summary>
@@ -115,7 +122,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 		{
 			if (!this.CanModifyTornetecClassicAccordingly())
 			{
-				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(Resources.Info_CannotModifyTornetecClassic, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
+				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(this.refusalReasons, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
 				return;
 			}
 
@@ -133,8 +140,9 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 					filup_2_2.Delete();
 				}
 			}
-			catch
+			catch (System.Exception ex)
 			{
+				UserMessages.MessageHandler.Instance.WriteToLogAndDisplay(Resources.Msg_Base + System.Environment.NewLine + ex.Message, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
 			}
 		}
 
@@ -207,6 +215,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 				retValue = false;
 			}
 
+			this.refusalReasons = sb.ToString();
 			return retValue;
 		}
 

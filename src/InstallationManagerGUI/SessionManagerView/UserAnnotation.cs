@@ -349,6 +349,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         }
                         catch (Exception ex)
                         {
+                            retValue = false;
                             MessageHandler.Instance.WriteExceptionToLog("Failed creating dummy user annotations file.", ex, true);
                         }
                     }

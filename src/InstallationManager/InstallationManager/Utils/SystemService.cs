@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -46,6 +47,9 @@ namespace torneTec.SessionManagerGUI
 
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
+
+        [DllImport("kernel32.dll", ExactSpelling = true)]
+        internal static extern bool CloseHandle(IntPtr handle);
 
         private static void CanonicalizeDacl(NativeObjectSecurity objectSecurity)
         {
@@ -129,15 +133,29 @@ namespace torneTec.SessionManagerGUI
             IntPtr htok = GetCurrentProcess();
             IntPtr zero = IntPtr.Zero;
             flag = OpenProcessToken(htok, 40, ref zero);
-            TokPriv1Luid newst = new TokPriv1Luid
+            try
             {
-                Count = 1,
-                Luid = 0L,
-                Attr = SePrivilegeEnabled
-            };
-            flag = LookupPrivilegeValue(null, SeShutdownName, ref newst.Luid);
-            flag = AdjustTokenPrivileges(zero, false, ref newst, 0, IntPtr.Zero, IntPtr.Zero);
-            flag = ExitWindowsEx(flg, 0);
+                TokPriv1Luid newst = new TokPriv1Luid
+                {
+                    Count = 1,
+                    Luid = 0L,
+                    Attr = SePrivilegeEnabled
+                };
+                flag = flag && LookupPrivilegeValue(null, SeShutdownName, ref newst.Luid);
+                flag = flag && AdjustTokenPrivileges(zero, false, ref newst, 0, IntPtr.Zero, IntPtr.Zero);
+                flag = flag && ExitWindowsEx(flg, 0);
+                if (!flag)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+            }
+            finally
+            {
+                if (zero != IntPtr.Zero)
+                {
+                    CloseHandle(zero);
+                }
+            }
         }
 
         /// <summary>
@@ -224,19 +242,22 @@ namespace torneTec.SessionManagerGUI
             try
             {
                 Process[] processes = Process.GetProcessesByName(nameOfFile);
+                Array.ForEach(processes, p => p.Dispose());
                 if (processes.Length == 0)
                 {
-                    Process process = new Process();
-                    process.StartInfo.FileName = nameOfFile;
-                    process.StartInfo.Arguments = arguments;
-                    process.StartInfo.UseShellExecute = true;
-
-                    if (!String.IsNullOrWhiteSpace(workingDir))
+                    using (Process process = new Process())
                     {
-                        process.StartInfo.WorkingDirectory = workingDir;
-                    }
+                        process.StartInfo.FileName = nameOfFile;
+                        process.StartInfo.Arguments = arguments;
+                        process.StartInfo.UseShellExecute = true;
 
-                    retVal = process.Start();
+                        if (!String.IsNullOrWhiteSpace(workingDir))
+                        {
+                            process.StartInfo.WorkingDirectory = workingDir;
+                        }
+
+                        retVal = process.Start();
+                    }
                 }
             }
             catch (Exception ex)
@@ -251,13 +272,16 @@ namespace torneTec.SessionManagerGUI
             try
             {
                 Process[] processes = Process.GetProcessesByName(nameOfFile);
+                Array.ForEach(processes, p => p.Dispose());
                 if (processes.Length == 0)
                 {
-                    Process process = new Process();
-                    process.StartInfo.FileName = nameOfFile;
-                    process.StartInfo.Arguments = arguments;
-                    process.StartInfo.UseShellExecute = true;
-                    retVal = process.Start();
+                    using (Process process = new Process())
+                    {
+                        process.StartInfo.FileName = nameOfFile;
+                        process.StartInfo.Arguments = arguments;
+                        process.StartInfo.UseShellExecute = true;
+                        retVal = process.Start();
+                    }
                 }
             }
             catch (Exception ex)

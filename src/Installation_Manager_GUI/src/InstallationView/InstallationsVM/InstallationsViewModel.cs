@@ -332,7 +332,8 @@ namespace torneTec.SessionManagerGUI.InstallationsVM
                                         {
                                             StopProgressBar();
                                             ApplicationState.Instance.MainWindowViewModel.SetTabAccessibilityForAsyncSessionManagerActions(true);
-                                            ClearCurrentInstallationSet(instSet);
+                                            if (e.Error == null)
+                                                ClearCurrentInstallationSet(instSet);
                                             
                                             if (e.Error != null)
                                             {
