@@ -35,7 +35,7 @@ namespace torneTec.SessionManagerGUI.LicBConfigManager
             "ModifiedColorAlpha", "ModifiedColorRed", "ModifiedColorGreen", "ModifiedColorBlue"
         };
 
-        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+        private Dictionary<string, string> values = new Dictionary<string, string>();
 
         #endregion
 
@@ -225,6 +225,7 @@ namespace torneTec.SessionManagerGUI.LicBConfigManager
                 return false;
             }
 
+            Dictionary<string, string> previous = new Dictionary<string, string>(this.values);
             foreach (KeyValuePair<string, string> entry in read)
             {
                 this.values[entry.Key] = entry.Value;
@@ -233,6 +234,7 @@ namespace torneTec.SessionManagerGUI.LicBConfigManager
             string report;
             if (!this.Save(out report))
             {
+                this.values = previous;
                 message = report;
                 return false;
             }

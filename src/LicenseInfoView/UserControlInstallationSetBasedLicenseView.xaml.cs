@@ -1,5 +1,6 @@
 using DevExpress.Xpf.Grid;
 using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -47,6 +48,9 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         }
 
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private BitmapSource image;
         public BitmapSource Image
         {
@@ -56,19 +60,23 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 {
                     if(dongle.IsCodeMeterDongle)
                     {
+                        IntPtr hBitmap = Properties.Resources.cmstick.GetHbitmap();
                         image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                            Properties.Resources.cmstick.GetHbitmap(),
+                            hBitmap,
                             IntPtr.Zero,
                             Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
+                        DeleteObject(hBitmap);
                     }
                     else
                     {
+                        IntPtr hBitmap = Properties.Resources.wibu_box_u.GetHbitmap();
                         image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                            Properties.Resources.wibu_box_u.GetHbitmap(),
+                            hBitmap,
                             IntPtr.Zero,
                             Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
+                        DeleteObject(hBitmap);
                     }
                 }
                 return image;

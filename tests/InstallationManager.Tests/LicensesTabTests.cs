@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using torneTec.SessionManagerGUI;
@@ -107,24 +109,34 @@ namespace InstallationManager.Tests
                 Assert.True(ApplicationState.Instance.TryGetAppDataPath(out DirectoryInfo appData));
                 string file = data.PathOf("Sets/RCP_HIL_2024-B/Licenses/license.dsp");
                 string original = File.ReadAllText(file);
+                CultureInfo culture = CultureInfo.CurrentCulture;
                 try
                 {
+                    // A user whose AM/PM designators are not English's; the baseline is read back at the next start.
+                    CultureInfo.CurrentCulture = new CultureInfo("ja-JP");
                     LicenseBackupManager.Instance.Initialize();
                     Thread.Sleep(1100);
                     Assert.NotEqual(string.Empty, LicenseBackupManager.Instance.CreateBaseline("before the change", "test"));
                     File.WriteAllText(file, "RTI: FULL, , , changed, #W123456, 7.4\n");
+                    LicenseBackupItem created = LicenseBackupManager.Instance.GetLicenseBackupItems().Single(b => b.Annotation == "before the change");
+                    created.Annotation = null;
+                    LicenseBackupManager.Instance.SyncLicenseBackupWithDisk(new List<LicenseBackupItem> { created }, new List<LicenseBackupItem>());
+                    typeof(LicenseBackupManager).GetField("theInstance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                    LicenseBackupManager.Instance.Initialize();
 
-                    LicenseBackupItem baseline = LicenseBackupManager.Instance.GetLicenseBackupItems().Single(b => b.Annotation == "before the change");
+                    LicenseBackupItem baseline = LicenseBackupManager.Instance.GetLicenseBackupItems().Single(b => b.ToolAnnotation == "test");
+                    Assert.Null(baseline.Annotation);
                     Assert.True(LicenseBackupManager.Instance.Restore(baseline.TimeStamp));
                     Assert.Equal(original, File.ReadAllText(file));
                     Assert.False(baseline.CanUserDelete);
 
                     LicenseBackupManager.Instance.SyncLicenseBackupWithDisk(new List<LicenseBackupItem>(), new List<LicenseBackupItem> { baseline });
-                    Assert.DoesNotContain(LicenseBackupManager.Instance.GetLicenseBackupItems(), b => b.Annotation == "before the change");
+                    Assert.DoesNotContain(LicenseBackupManager.Instance.GetLicenseBackupItems(), b => b.ToolAnnotation == "test");
                     Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(file), "LicBackup", baseline.UniqueName)));
                 }
                 finally
                 {
+                    CultureInfo.CurrentCulture = culture;
                     Directory.Delete(Path.Combine(appData.FullName, "LicenseConfigBackup"), true);
                 }
             }

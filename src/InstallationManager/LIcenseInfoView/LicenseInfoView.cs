@@ -287,7 +287,16 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.MainWindowViewModel.SetTabAccessibilityForAsyncLicenseActions(true);
-                            NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                            if (eX.Error != null)
+                            {
+                                string msg = "Adding file(s) to Keystore failed.";
+                                MessageHandler.Instance.WriteExceptionToLog(msg, eX.Error, true);
+                                NotifyUserActionCompleted(msg);
+                            }
+                            else
+                            {
+                                NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                            }
                             this.treeListControlKeyDisk.RefreshData();
 
                         });
@@ -365,18 +374,31 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             {
                 try
                 {
+                    bool success = true;
                     DoWorkAsyncronously(
                         (senderX, eX) =>
                         {
                             MessageHandler.Instance.WriteToLog(string.Format("Exporting keystore to '{0}'", fileDialog.FileName), false);
-                            KeyStore.Instance.Export(fileDialog.FileName);
+                            success = KeyStore.Instance.Export(fileDialog.FileName);
                         },
                         "Exporting Keystore...",
                         (senderX, eX) =>
                         {
                             StopProgressBar();
                             ApplicationState.Instance.MainWindowViewModel.SetTabAccessibilityForAsyncLicenseActions(true);                            
-                            NotifyUserActionCompleted("Exporting Keystore completed.");
+                            if (eX.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Exporting Keystore failed.", eX.Error, true);
+                                success = false;
+                            }
+                            if (success)
+                            {
+                                NotifyUserActionCompleted("Exporting Keystore completed.");
+                            }
+                            else
+                            {
+                                NotifyUserActionCompleted("Exporting Keystore failed.");
+                            }
                         });
                 }
                 catch (Exception ex)
@@ -419,6 +441,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         "Importing Keystore...",
                         (senderX, eX) =>
                         {
+                            if (eX.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Importing Keystore failed.", eX.Error, true);
+                                success = false;
+                            }
                             if (KeyStore.Instance.ReadKeystoreToCache())
                             {
                                 IList<KeyStoreItem> items = KeyStore.Instance.Items;
@@ -563,6 +590,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.MainWindowViewModel.SetTabAccessibilityForAsyncLicenseActions(true);
+                            if (eX.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Merging license files failed.", eX.Error, true);
+                                success = false;
+                            }
                             if (success)
                             {
                                 NotifyUserActionCompleted("Merging license files completed.");
@@ -1774,7 +1806,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         KeyDiskViewModel parent = kdvm.Parent;
                         // Use list inst. of dict, so that KeyDiskViewModel.GetHashCode used internally automatically
                         if(!roots.Contains(parent))
-                            roots.Add(kdvm);
+                            roots.Add(parent);
                     }
                 }
             }
@@ -2180,7 +2212,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     }
                     else
                     {
-                        if (earlyReturn)
+                        if (earlyReturn && BorrowConfig.IsEarlyReturn(licVM.StartDate, licVM.IsBorrowPeriodExpired))
                         {  
                             successBuilder.AppendLine(",");
                         }

@@ -96,7 +96,7 @@ namespace torneTec.SessionManagerGUI.Utils
 
         internal static String DateTimeToTimeStamp(DateTime timeStamp)
         {
-            return String.Format("{0:yyyy-MM-dd hh-mm-ss-tt}", timeStamp);
+            return String.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd hh-mm-ss-tt}", timeStamp);
         }
 
         public int CompareTo(object obj)
@@ -176,8 +176,8 @@ namespace torneTec.SessionManagerGUI.Utils
             AnnotationFolder = annotationFolder;
 
             XDocument licenseFile = XDocument.Load(AnnotationFolder.FullName + "\\LicenseConfigurationBackup.xml");
-            Annotation = licenseFile.Root.Attribute("UserAnnotation").Value;
-            ToolAnnotation = licenseFile.Root.Attribute("ToolAnnotation").Value;
+            Annotation = (String)licenseFile.Root.Attribute("UserAnnotation");
+            ToolAnnotation = (String)licenseFile.Root.Attribute("ToolAnnotation");
         }
 
         private Dictionary<string, DirectoryInfo> backups = new Dictionary<string, DirectoryInfo>();

@@ -98,7 +98,7 @@ namespace torneTec.SessionManagerGUI.Utils
         {
             ISessionManager sessionManager = ApplicationState.Instance.SessionManager;
 
-            String to = String.Format("{0:yyyy-MM-dd hh-mm-ss-tt}", timeStamp);
+            String to = LicenseBackupItem.DateTimeToTimeStamp(timeStamp);
 
             //create the paths on which to operate directory manipulation.
             foreach (IInstallationSet installationSet in sessionManager.InstallationSets)
