@@ -129,9 +129,9 @@ namespace InstallationManager.Tests
                     mru.MRUHandler(path);
                 }
 
-                Assert.Equal(new[] { "b", "c", "d", "e" }, mru.MruMatlabPaths);
+                Assert.Equal(new[] { "a", "c", "d", "e" }, mru.MruMatlabPaths);
                 mru.SaveMRUToSettings();
-                Assert.Equal("b;c;d;e", torneTec.SessionManagerGUI.Properties.Settings.Default.MruMatlabPath);
+                Assert.Equal("a;c;d;e", torneTec.SessionManagerGUI.Properties.Settings.Default.MruMatlabPath);
 
                 MruMatlabPathManager loaded = new MruMatlabPathManager();
                 loaded.LoadSettingsToMRU();

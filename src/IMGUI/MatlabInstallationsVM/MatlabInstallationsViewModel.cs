@@ -231,6 +231,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
         internal void ClearMlMru()
         {
             currentMatlabPath = string.Empty;
+            OnPropertyChanged("CurrentMatlabPath");
             mruManager.MruMatlabPaths.Clear();
             mruManager.SaveMRUToSettings();
         }
@@ -260,6 +261,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
             if (!di.Exists)
             {
                 MessageHandler.Instance.WriteToLog("Internal: MATLAB root does not exist: '" + di.FullName + "'.", true);
+                return;
             }
 
             if (!SystemService.StartExternalProcess("explorer.exe", "/root," + di.FullName))
@@ -324,7 +326,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
         {
             if (IsValidMatlabInstallationPath(newPath))
             {
-                CurrentMatlabPathValidationStatusMessage = newPath;
+                CurrentMatlabPath = newPath;
             }
         }
 

@@ -27,6 +27,11 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsVM
                 }
                 MruMatlabPaths.Add(newPath);
             }
+            else
+            {
+                //-- Move the Reused Path to the Most Recent Position
+                MruMatlabPaths.Move(MruMatlabPaths.IndexOf(newPath), numPath - 1);
+            }
         }
 
         internal void LoadSettingsToMRU()

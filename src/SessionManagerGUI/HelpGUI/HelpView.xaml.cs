@@ -24,7 +24,7 @@ namespace torneTec.SessionManagerGUI.HelpGUI
 
         private const string propertyNameTitle = "Title";
         private const string propertyNameDescription = "Description";
-        private const string propertyNameProduct = "KeyName";
+        private const string propertyNameProduct = "Product";
         private const string propertyNameCopyright = "Copyright";
         private const string propertyNameCompany = "Company";
 

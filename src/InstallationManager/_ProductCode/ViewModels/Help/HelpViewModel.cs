@@ -79,14 +79,16 @@ namespace torneTec.SessionManagerGUI.HelpVM {
       try {
         // check if file is already opened
         Process[] pArr = Process.GetProcessesByName(relPath);
+        System.Array.ForEach(pArr, x => x.Dispose());
         if (pArr.Length == 0) {
-          Process p = new Process();
-          p.StartInfo.FileName = relPath;
-          p.StartInfo.UseShellExecute = true;
-          bool success = p.Start();
-          if (!success)
-            MessageHandler.Instance.WriteToLog(
-              string.Format("Open shell for '{0}' failed.", relPath), false);
+          using (Process p = new Process()) {
+            p.StartInfo.FileName = relPath;
+            p.StartInfo.UseShellExecute = true;
+            bool success = p.Start();
+            if (!success)
+              MessageHandler.Instance.WriteToLog(
+                string.Format("Open shell for '{0}' failed.", relPath), false);
+          }
         }
       }
       catch (System.Exception ex) {
