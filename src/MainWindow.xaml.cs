@@ -15,10 +15,7 @@ using torneTec.SessionManagerInterfaces;
 using System.Windows.Interop;
 using torneTec.SessionManagerGUI.SessionManagerView;
 using torneTec.SessionManagerGUI.LicenseInfoView;
-using
-    torneTec.
-    SessionManagerGUI.
-    MatlabInstallationsView;
+using torneTec.SessionManagerGUI.MatlabInstallationsView;
 using torneTec.SessionManagerGUI.SupportWizardGUI;
 using torneTec.SessionManagerGUI.DevelopGUI;
 using ManagerViews = torneTec.SessionManagerGUI.ApplicationState.ManagerViews;
@@ -129,8 +126,7 @@ namespace SessionManagerGUI
                     typeof(Win32.COPYDATASTRUCT));
 
                 ManagerViews targetView =
-                    (ManagerViews)
-                    ((IntPtr)cds.dwData).ToInt32();
+                    (ManagerViews)cds.dwData.ToInt32();
 
                 if (targetView != ManagerViews.Undefined)
                 {
@@ -337,12 +333,12 @@ namespace SessionManagerGUI
                     ViewModel;
                 InitializeComponentCompleted = true;
                 CreateViews();
-                SetIntialView();
+                SetInitialView();
             }
             this.Loaded += new RoutedEventHandler(Window1_Loaded);
         }
 
-        private void SetIntialView()
+        private void SetInitialView()
         {
             this.tabControlInstallationManager.SelectedItem = null;
 

@@ -57,64 +57,61 @@ namespace torneTec.SessionManagerGUI
             {
                 throw new ArgumentNullException("objectSecurity");
             }
-            if (objectSecurity.AreAccessRulesCanonical)
-            {
-            }
-            else
+            if (!objectSecurity.AreAccessRulesCanonical)
             {
                 RawSecurityDescriptor descriptor = new RawSecurityDescriptor(objectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
-                List<CommonAce> list = new List<CommonAce>();
-                List<CommonAce> list2 = new List<CommonAce>();
-                List<CommonAce> list3 = new List<CommonAce>();
-                List<CommonAce> list4 = new List<CommonAce>();
-                List<CommonAce> list5 = new List<CommonAce>();
+                List<CommonAce> deniedAces = new List<CommonAce>();
+                List<CommonAce> deniedObjectAces = new List<CommonAce>();
+                List<CommonAce> inheritedAces = new List<CommonAce>();
+                List<CommonAce> allowedAces = new List<CommonAce>();
+                List<CommonAce> allowedObjectAces = new List<CommonAce>();
                 foreach (CommonAce ace in descriptor.DiscretionaryAcl)
                 {
                     if ((ace.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
                     {
-                        list3.Add(ace);
+                        inheritedAces.Add(ace);
                     }
                     else
                     {
                         switch (ace.AceType)
                         {
                             case AceType.AccessAllowed:
-                                list4.Add(ace);
+                                allowedAces.Add(ace);
                                 break;
 
                             case AceType.AccessDenied:
-                                list.Add(ace);
+                                deniedAces.Add(ace);
                                 break;
 
                             case AceType.AccessAllowedObject:
-                                list5.Add(ace);
+                                allowedObjectAces.Add(ace);
                                 break;
 
                             case AceType.AccessDeniedObject:
-                                list2.Add(ace);
+                                deniedObjectAces.Add(ace);
                                 break;
                         }
                     }
                 }
                 int aceIndex = 0;
                 RawAcl newDacl = new RawAcl(descriptor.DiscretionaryAcl.Revision, descriptor.DiscretionaryAcl.Count);
-                list.ForEach(x =>
+                deniedAces.ForEach(x =>
                 {
                     newDacl.InsertAce(aceIndex++, x);
                 });
-                list2.ForEach(x =>
+                deniedObjectAces.ForEach(x =>
                 {
                     newDacl.InsertAce(aceIndex++, x);
                 });
-                list4.ForEach(x =>
+                allowedAces.ForEach(x =>
                 {
                     newDacl.InsertAce(aceIndex++, x);
                 });
-                list5.ForEach(x =>
+                allowedObjectAces.ForEach(x =>
                 {
                     newDacl.InsertAce(aceIndex++, x);
                 });
-                list3.ForEach(x =>
+                inheritedAces.ForEach(x =>
                 {
                     newDacl.InsertAce(aceIndex++, x);
                 });
@@ -129,10 +126,9 @@ namespace torneTec.SessionManagerGUI
 
         private static void DoExitWin(int flg)
         {
-            bool flag;
-            IntPtr htok = GetCurrentProcess();
-            IntPtr zero = IntPtr.Zero;
-            flag = OpenProcessToken(htok, 40, ref zero);
+            IntPtr processHandle = GetCurrentProcess();
+            IntPtr tokenHandle = IntPtr.Zero;
+            bool succeeded = OpenProcessToken(processHandle, TokenAdjustPrivileges | TokenQuery, ref tokenHandle);
             try
             {
                 TokPriv1Luid newst = new TokPriv1Luid
@@ -141,19 +137,19 @@ namespace torneTec.SessionManagerGUI
                     Luid = 0L,
                     Attr = SePrivilegeEnabled
                 };
-                flag = flag && LookupPrivilegeValue(null, SeShutdownName, ref newst.Luid);
-                flag = flag && AdjustTokenPrivileges(zero, false, ref newst, 0, IntPtr.Zero, IntPtr.Zero);
-                flag = flag && ExitWindowsEx(flg, 0);
-                if (!flag)
+                succeeded = succeeded && LookupPrivilegeValue(null, SeShutdownName, ref newst.Luid);
+                succeeded = succeeded && AdjustTokenPrivileges(tokenHandle, false, ref newst, 0, IntPtr.Zero, IntPtr.Zero);
+                succeeded = succeeded && ExitWindowsEx(flg, 0);
+                if (!succeeded)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }
             finally
             {
-                if (zero != IntPtr.Zero)
+                if (tokenHandle != IntPtr.Zero)
                 {
-                    CloseHandle(zero);
+                    CloseHandle(tokenHandle);
                 }
             }
         }

@@ -26,12 +26,12 @@ namespace torneTec.SessionManagerGUI.AppExtensionGUI
             if (sessionManager != null)
             {
                 appExtensions.Clear();
-                foreach (var item in sessionManager.InstallationSets)
+                foreach (var installationSet in sessionManager.InstallationSets)
                 {
-                    foreach (var item2 in item.AppExtensions)
+                    foreach (var appExtension in installationSet.AppExtensions)
                     {
-                        var ex = new AppExtItem(item2);
-                        appExtensions.Add(ex);
+                        var appExtItem = new AppExtItem(appExtension);
+                        appExtensions.Add(appExtItem);
                     }
                 }
             }

@@ -1,7 +1,7 @@
 namespace torneTec.SessionManagerGUI.SessionManagerView
 {
   using torneTec.SessionManagerInterfaces;
-using torneTec.SessionManagerInterfaces.Enums;
+  using torneTec.SessionManagerInterfaces.Enums;
   using System.Globalization;
 
   /// <summary>
