@@ -138,9 +138,9 @@ namespace torneTec.SessionManagerGUI.FileAccessor
                     succ = false;
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                MessageHandler.Instance.WriteExceptionToLog("Failed writing license.dat file.", ex1, true);
+                MessageHandler.Instance.WriteExceptionToLog("Failed writing license.dat file.", ex, true);
                 succ = false;
             }
             return succ;

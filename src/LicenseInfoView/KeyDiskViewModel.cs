@@ -33,7 +33,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
         private bool? isSelected;
         private string dongles = string.Empty;
-        private PropertyChangedEventHandler propertyChanged;
         private KeyStoreItem item;
         private Guid uniqueId;
         private IList<RuntimeLicenseInfo> runtimeInfo;
@@ -329,37 +328,13 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
         #region PublicInterface
 
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            add
-            {
-                PropertyChangedEventHandler handler = propertyChanged;
-                PropertyChangedEventHandler newHandler;
-                do
-                {
-                    newHandler = handler;
-                    PropertyChangedEventHandler tmpHandler = (PropertyChangedEventHandler)System.Delegate.Combine(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref propertyChanged, tmpHandler, newHandler);
-                } while (!ReferenceEquals(handler, newHandler));
-            }
-            remove
-            {
-                PropertyChangedEventHandler handler = propertyChanged;
-                PropertyChangedEventHandler newHandler;
-                do
-                {
-                    newHandler = handler;
-                    PropertyChangedEventHandler tmpHandler = (PropertyChangedEventHandler)System.Delegate.Remove(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref propertyChanged, tmpHandler, newHandler);
-                } while (!ReferenceEquals(handler, newHandler));
-            }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         protected virtual void OnPropertyChanged(String propertyName)
         {
-            if (propertyChanged != null)
+            if (PropertyChanged != null)
             {
-                propertyChanged(this, new PropertyChangedEventArgs(propertyName));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
@@ -385,18 +360,18 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             if (folderMap.ContainsKey(kdvm.Path))
             {
                 folder = folderMap[kdvm.Path];
-                EstablishParenChildRelationship(folder, kdvm);
+                EstablishParentChildRelationship(folder, kdvm);
             }
             else
             {
                 folder = new KeyDiskViewModel();
                 table.Add(folder);
                 folderMap[kdvm.Path] = folder;
-                EstablishParenChildRelationship(folder, kdvm);
+                EstablishParentChildRelationship(folder, kdvm);
             }
         }
 
-        private static void EstablishParenChildRelationship(KeyDiskViewModel parent, KeyDiskViewModel child)
+        private static void EstablishParentChildRelationship(KeyDiskViewModel parent, KeyDiskViewModel child)
         {
             child.Parent = parent;
             parent.Children.Add(child);
@@ -682,11 +657,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                 foreach (KeyDiskViewModel kdvm in Table)
                 {
-                    if (kdvm.Item.Kind == FileKind.RuntimeFile && kdvm.IsSelected == true && (Boolean)kdvm.Item.Valid)
+                    if (kdvm.Item.Kind == FileKind.RuntimeFile && kdvm.IsSelected == true && kdvm.Item.Valid)
                     {
                         foreach (RuntimeLicenseInfo info in kdvm.RuntimeInfo)
                         {
-                            if ((bool)info.IsSelected && (bool)info.Item.IsActive && !info.IsExpired)
+                            if (info.IsSelected && info.Item.IsActive && !info.IsExpired)
                             {
                                 licFile.Add(info.Item.LicenseFileLine); 
                             }

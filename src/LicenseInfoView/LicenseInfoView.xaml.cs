@@ -312,9 +312,9 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
         private void AddToKeyStoreAndDisplay(string fileName)
         {
-            bool isAdded = false;
-            string newItem = KeyStore.Instance.Add(fileName, out isAdded);
-            if (!isAdded)
+            bool foundDuplicate = false;
+            string newItem = KeyStore.Instance.Add(fileName, out foundDuplicate);
+            if (!foundDuplicate)
             {
                 KeyStoreItem item = KeyStore.Instance.GetById(newItem);
                 this.treeListControlKeyDisk.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate()
@@ -569,12 +569,12 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             fileDialog.Filter = Properties.Resources.Lic_PackedKeyDiskFilesFilter;
             fileDialog.InitialDirectory = MruPathAccessor.GetLastDirectory(Properties.Settings.Default.LastMergePath);
             fileDialog.CheckPathExists = true;
-            bool? result2 = fileDialog.ShowDialog();
-            Properties.Settings.Default.LastMergePath = MruPathAccessor.StoreLastDirectory(result2, Properties.Settings.Default.LastMergePath, fileDialog.FileName);
+            bool? saveDialogResult = fileDialog.ShowDialog();
+            Properties.Settings.Default.LastMergePath = MruPathAccessor.StoreLastDirectory(saveDialogResult, Properties.Settings.Default.LastMergePath, fileDialog.FileName);
             Properties.Settings.Default.Save();
 
             // asynchronous call of the merge operation
-            if (result2 ?? false)
+            if (saveDialogResult ?? false)
             {
                 try
                 {
@@ -2206,8 +2206,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     errCode = licVM.Return();
                     if (errCode != 0)
                     {
-                        MessageHandler.Instance.WriteToLog("Could not return license " + licVM.Name + " due to a FlexAPI error. " + licVM.currentError,true);
-                        errorBuilder.AppendLine(licVM.Name + " is not returned as the server API returned: " + licVM.currentError);
+                        MessageHandler.Instance.WriteToLog("Could not return license " + licVM.Name + " due to a FlexAPI error. " + licVM.CurrentError,true);
+                        errorBuilder.AppendLine(licVM.Name + " is not returned as the server API returned: " + licVM.CurrentError);
                         someApiCallFailed = true;
                     }
                     else
@@ -2290,14 +2290,14 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                             if (errCode > 0)
                             {
                                 someApiCallFailed = true;
-                                string errorMsg = "Could not borrow license due to a FlexAPI error. " + licenseViewModel.currentError;
+                                string errorMsg = "Could not borrow license due to a FlexAPI error. " + licenseViewModel.CurrentError;
                                 errorBuilder.AppendLine(licenseViewModel.Name + ": " + errorMsg);
                                 MessageHandler.Instance.WriteToLog(errorMsg, true);
                             }
                             else if (errCode < 0)
                             {
                                 someApiCallFailed = true;
-                                string errorMsg = "Could not borrow license: " + licenseViewModel.currentError;
+                                string errorMsg = "Could not borrow license: " + licenseViewModel.CurrentError;
                                 errorBuilder.AppendLine(licenseViewModel.Name + ": " + errorMsg);
                                 MessageHandler.Instance.WriteToLog(errorMsg, true);
                             }

@@ -26,13 +26,13 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             }
         }
 
-        internal bool DemandClone(string location1, string location2)
+        internal bool DemandClone(string originalLocation, string cloneLocation)
         {
             bool isCloned = false;
 
-            if (false == rcpHilLicFileClone.ContainsKey(location1))
+            if (false == rcpHilLicFileClone.ContainsKey(originalLocation))
             {
-                rcpHilLicFileClone[location1] = location2;
+                rcpHilLicFileClone[originalLocation] = cloneLocation;
                 isCloned = true;
             }
 
@@ -46,16 +46,16 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
         internal void UpdateRcpHilLicFileClone()
         {
-            foreach (string location1 in rcpHilLicFileClone.Keys)
+            foreach (string originalLocation in rcpHilLicFileClone.Keys)
             {
                 try
                 {
-                    FileInfo f = new FileInfo(location1);
-                    f.CopyTo(rcpHilLicFileClone[location1],true);
+                    FileInfo f = new FileInfo(originalLocation);
+                    f.CopyTo(rcpHilLicFileClone[originalLocation],true);
                 }
                 catch (Exception refEx)
                 {
-                    MessageHandler.Instance.WriteExceptionToLog(string.Format("Failed synchonizing license clone for RCP & HIL greater equal 7.2: '{0}' '{1}'",location1,rcpHilLicFileClone[location1]),refEx,true);
+                    MessageHandler.Instance.WriteExceptionToLog(string.Format("Failed synchonizing license clone for RCP & HIL greater equal 7.2: '{0}' '{1}'",originalLocation,rcpHilLicFileClone[originalLocation]),refEx,true);
                 }
             }
         }

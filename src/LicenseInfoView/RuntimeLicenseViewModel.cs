@@ -534,11 +534,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 				var appDir = ApplicationState.Instance.DemandSessionManagerTempFolder();
 				var path = Path.Combine(appDir.FullName, "LicensingSnapshot.xml");
 
-				FileInfo file1 = new FileInfo(path);
+				FileInfo snapshotFile = new FileInfo(path);
 
-				if (file1.Exists)
+				if (snapshotFile.Exists)
 				{
-					file1.Delete();
+					snapshotFile.Delete();
 				}
 
 				var xdoc = new XDocument();
@@ -859,7 +859,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 		{
 			try
 			{
-				var fileInfo1 = new FileInfo(filePath);
+				var licenseFile = new FileInfo(filePath);
 
 				var appDir = ApplicationState.Instance.DemandSessionManagerTempFolder();
 				var sessionManagerWorkingCopyFolder = Path.Combine(appDir.FullName, "TempForRenewAndAdd");
@@ -873,7 +873,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 						SystemService.AddModifyRightForEveryone(sessionManagerWorkingCopyFolderInfo);
 						sessionManagerWorkingCopyFolderInfo.Delete(true);
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
 						// backup update is ongoing, etc.
 					}
@@ -888,7 +888,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
 				SystemService.AddModifyRightForEveryone(uniqueTempFolderInfo);
 
-				var tempWorkingFile = fileInfo1.CopyTo(Path.Combine(uniqueTempFolderInfo.FullName, fileInfo1.Name), true);
+				var tempWorkingFile = licenseFile.CopyTo(Path.Combine(uniqueTempFolderInfo.FullName, licenseFile.Name), true);
 
 				SystemService.AddModifyRightForEveryone(tempWorkingFile);
 
@@ -909,7 +909,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
 				return false;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				workingCopy = String.Empty;
 				return false;

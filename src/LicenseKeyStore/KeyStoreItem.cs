@@ -159,11 +159,11 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore {
             }
         }
         internal void ComputeMD5() {
-            string mac = LocalFullPath.FullName;
+            string filePath = LocalFullPath.FullName;
             MD5 md5 = MD5.Create();
 
             StringBuilder checksumStringBuilder = new StringBuilder();
-            using (var fs = File.Open(mac, FileMode.Open)) {
+            using (var fs = File.Open(filePath, FileMode.Open)) {
                 byte[] hash = md5.ComputeHash(fs);
                 foreach (byte b in hash) {
                     checksumStringBuilder.Append(b.ToString("x2").ToLower());
@@ -512,32 +512,10 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore {
                 }
             }
         }
-        private System.ComponentModel.PropertyChangedEventHandler propertyChanged;
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged {
-            add {
-                System.ComponentModel.PropertyChangedEventHandler current = this.propertyChanged;
-                System.ComponentModel.PropertyChangedEventHandler previous;
-                do {
-                    previous = current;
-                    System.ComponentModel.PropertyChangedEventHandler combined = (System.ComponentModel.PropertyChangedEventHandler)System.Delegate.Combine(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange<System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChanged, combined, previous);
-                }
-                while ((object)current != previous);
-            }
-            remove {
-                System.ComponentModel.PropertyChangedEventHandler current = this.propertyChanged;
-                System.ComponentModel.PropertyChangedEventHandler previous;
-                do {
-                    previous = current;
-                    System.ComponentModel.PropertyChangedEventHandler reduced = (System.ComponentModel.PropertyChangedEventHandler)System.Delegate.Remove(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange<System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChanged, reduced, previous);
-                }
-                while ((object)current != previous);
-            }
-        }
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         public virtual void OnPropertyChanged(String propertyName) {
-            var h = propertyChanged;
+            var h = PropertyChanged;
             if (h != null) {
                 h(this, new PropertyChangedEventArgs(propertyName));
             }

@@ -47,7 +47,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
         // Layout
         public BorrowableLicenseViewModel()
         {
-            currentError = "";
+            CurrentError = "";
         }
 
         public static ObservableCollection<BorrowableLicenseViewModel> Table
@@ -383,7 +383,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
             int result = 0;
             if (IsEditable == false)
             {
-                currentError = "License is already processed in this session. Please start a new Installation Manager session to be able to manipulate the license status again.";
+                CurrentError = "License is already processed in this session. Please start a new Installation Manager session to be able to manipulate the license status again.";
                 return ALREADYPROCESSED;
             }
 
@@ -416,7 +416,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
                 if (licBServer.BorrowLicense(this.Name, this.Version, IsRenewable, RenewUntilDate, ExpirationDate, out errorReason, out ErrorCode) == false)
                 {
                     result = ErrorCode;
-                    currentError = errorReason;
+                    CurrentError = errorReason;
                 }
             }
 
@@ -440,7 +440,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
         {
             if (IsEditable == false)
             {
-                currentError = "License is already processed in this session. Please start a new Installation Manager session to be able to manipulate the license status again.";
+                CurrentError = "License is already processed in this session. Please start a new Installation Manager session to be able to manipulate the license status again.";
                 return ALREADYPROCESSED;
             }
 
@@ -621,7 +621,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
         internal torneTec.SessionManagerInterfaces.IInstallationSet InstSet { get; set; }
 
         // Error message shown on leave occurrence - bound to text block
-        public string currentError { get; internal set; }
+        public string CurrentError { get; internal set; }
         
     }
 }
