@@ -78,9 +78,9 @@ namespace torneTec.SessionManagerGUI.HelpVM {
     private void OpenDocument(string relPath) {
       try {
         // check if file is already opened
-        Process[] pArr = Process.GetProcessesByName(relPath);
-        System.Array.ForEach(pArr, x => x.Dispose());
-        if (pArr.Length == 0) {
+        Process[] processes = Process.GetProcessesByName(relPath);
+        System.Array.ForEach(processes, x => x.Dispose());
+        if (processes.Length == 0) {
           using (Process p = new Process()) {
             p.StartInfo.FileName = relPath;
             p.StartInfo.UseShellExecute = true;
@@ -239,8 +239,8 @@ namespace torneTec.SessionManagerGUI.HelpVM {
     }
 
 
-    internal void Execute(HelpItem hii) {
-      hii.Execute();
+    internal void Execute(HelpItem helpItem) {
+      helpItem.Execute();
     }
 
 

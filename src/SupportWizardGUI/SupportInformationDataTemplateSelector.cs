@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using torneTec.SupportManager.Interfaces;
-using torneTec.SessionManagerGUI.SupportWizardGUI;
 
 namespace torneTec.SessionManagerGUI.SupportWizardGUI {
     class SupportInformationDataTemplateSelector : DataTemplateSelector {
