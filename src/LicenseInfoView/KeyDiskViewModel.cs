@@ -500,8 +500,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
 
                             case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.KeyFile:
-                                kdvm.IsSelected = (Boolean?)newValue;
-                                if ((Boolean)newValue == true)
+                                kdvm.IsSelected = newValue;
+                                if (newValue == true)
                                 {
                                     InstallationKeyInfo.Add(kdvm);
                                 }
@@ -511,8 +511,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                                 }
                                 break;
                             case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.RuntimeFile:
-                                kdvm.IsSelected = (Boolean?)newValue;
-                                if ((Boolean)newValue == true)
+                                kdvm.IsSelected = newValue;
+                                if (newValue == true)
                                 {
                                     RuntimeLicenseInfo.Add(kdvm);
                                 }
@@ -523,7 +523,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                                 break;
                             case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.ZipFile:
                             case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.PizFile:
-                                kdvm.IsSelected = (Boolean?)newValue;
+                                kdvm.IsSelected = newValue;
                                 break;
                         }
                     }
@@ -555,8 +555,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             Boolean result = true;
             FileInfo theFile = new FileInfo(path);
 
-            Exception finalException;
-
             try
             {
                 if (theFile.Exists)
@@ -567,7 +565,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             }
             catch (Exception e)
             {
-                finalException = e;
                 result = false;
                 MessageHandler.Instance.WriteExceptionToLog(String.Format("Failed to delete already existing keydisk file. {0}", path), e, false);
                 MessageHandler.Instance.WriteToLogAndDisplay(String.Format(Properties.Resources.LicView_MergeWriteFailed, path), Properties.Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
@@ -579,10 +576,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 {
                     DirectoryInfo diDestinationFolder = theFile.Directory;
                     DirectoryInfo diTemp = new DirectoryInfo(System.IO.Path.GetTempPath());
-                    Guid well = Guid.NewGuid();
+                    Guid tempFolderId = Guid.NewGuid();
                     Boolean keyFileMergeEmpty = false;
                     Boolean licenseFileMergeEmpty = false;
-                    diTemp = diTemp.CreateSubdirectory(well.ToString());
+                    diTemp = diTemp.CreateSubdirectory(tempFolderId.ToString());
                     result &= MergeKeyFile(diTemp, diDestinationFolder, out keyFileMergeEmpty);
                     result &= MergeLicenseFile(diTemp, diDestinationFolder, out licenseFileMergeEmpty);
 
@@ -619,7 +616,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 }
                 catch (Exception e)
                 {
-                    finalException = e;
                     MessageHandler.Instance.WriteExceptionToLog("Failed to create new KeyDisk.", e, true);
                     MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.LicView_MergeWriteFileFailed_3, Properties.Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
                     result = false;
@@ -705,7 +701,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                 foreach (KeyDiskViewModel kdvm in Table)
                 {
-                    if (kdvm.Item.Kind == FileKind.KeyFile && kdvm.IsSelected == true && (Boolean)kdvm.Item.Valid)
+                    if (kdvm.Item.Kind == FileKind.KeyFile && kdvm.IsSelected == true && kdvm.Item.Valid)
                     {
                         keys.Add(kdvm.Item.LocalFullPath.FullName);
                     }
@@ -911,7 +907,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             List<string> paths = new List<string>();
             foreach (KeyDiskViewModel kdvm in Table)
             {
-                if ((Boolean)kdvm.Valid && kdvm.Kind == torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.RuntimeFile)
+                if (kdvm.Valid && kdvm.Kind == torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.RuntimeFile)
                 {
                     paths.Add(kdvm.Item.LocalFullPath.FullName);
                 }
