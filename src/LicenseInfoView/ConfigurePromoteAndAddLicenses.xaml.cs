@@ -59,10 +59,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             {
                 gridLicenseFile.Visibility = System.Windows.Visibility.Hidden;
                 List<string> keyStoreContent = KeyDiskViewModel.GetLocalRuntimeLicenseFilePaths();
-                List<string> LicenseIDs;
+                List<string> licenseIDs;
 
-                if (RuntimeLicenseViewModel.GetContainedLicenseIDs(keyStoreContent, out LicenseIDs))
-                    AddToDongleTable(LicenseIDs);
+                if (RuntimeLicenseViewModel.GetContainedLicenseIDs(keyStoreContent, out licenseIDs))
+                    AddToDongleTable(licenseIDs);
             }
 
             InitUIForInstallationSetAll();
@@ -202,10 +202,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         {
             DongleTable.Clear();
 
-            List<string> LicenseIDs;
+            List<string> licenseIDs;
 
-            if (RuntimeLicenseViewModel.GetContainedLicenseIDs(filename, out LicenseIDs))
-                AddToDongleTable(LicenseIDs);
+            if (RuntimeLicenseViewModel.GetContainedLicenseIDs(filename, out licenseIDs))
+                AddToDongleTable(licenseIDs);
             else
             {
                 string message = String.Format("Failed reading license file: '{0}'. Please contact torneTec support.", filename);
@@ -214,7 +214,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             }
         }
 
-        private void AddToDongleTable(List<string> LicenseIDs)
+        private void AddToDongleTable(List<string> licenseIDs)
         {
             HashSet<string> hashList = new HashSet<string>();
 
@@ -224,7 +224,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     hashList.Add(item.LicenseID);
             }
 
-            foreach (string itemLic in LicenseIDs)
+            foreach (string itemLic in licenseIDs)
             {
                 if (!hashList.Contains(itemLic))
                 {

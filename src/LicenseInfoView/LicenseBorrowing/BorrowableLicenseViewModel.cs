@@ -255,8 +255,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
             if (licBServer.IsConnected)
             {
                 // Lookup number for licenses for specific version and software tool
-                Dictionary<string, RuntimeLicenseViewModel> RuntimeLicenses = new Dictionary<string, RuntimeLicenseViewModel>();
-                Dictionary<string, Version> RuntimeLicenseVersions = new Dictionary<string, Version>();
+                Dictionary<string, RuntimeLicenseViewModel> runtimeLicenses = new Dictionary<string, RuntimeLicenseViewModel>();
+                Dictionary<string, Version> runtimeLicenseVersions = new Dictionary<string, Version>();
                 foreach (RuntimeLicenseViewModel rtlicense in RuntimeLicenseViewModel.Table)
                 {
                     RuntimeLicenseViewModel item = rtlicense;
@@ -265,19 +265,19 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
                     try
                     {//if we have a feature="mdsimnx" version 1001.1.1.0 that is the same as a feature="ETHERNET" with version 13.2.1 then we should take the max one = "ETHERNET 13.2.1"
                         currentVersion = new Version(item.Version);
-                        if (RuntimeLicenseVersions.ContainsKey(item.LicenseName))
+                        if (runtimeLicenseVersions.ContainsKey(item.LicenseName))
                         {
-                            Version otherVersion = RuntimeLicenseVersions[item.LicenseName];
+                            Version otherVersion = runtimeLicenseVersions[item.LicenseName];
                             if (currentVersion > otherVersion)
                             {
-                                RuntimeLicenseVersions[item.LicenseName] = currentVersion;
-                                RuntimeLicenses[item.LicenseName] = item;
+                                runtimeLicenseVersions[item.LicenseName] = currentVersion;
+                                runtimeLicenses[item.LicenseName] = item;
                             }
                         }
                         else
                         {
-                            RuntimeLicenseVersions[item.LicenseName] = currentVersion;
-                            RuntimeLicenses[item.LicenseName] = item;
+                            runtimeLicenseVersions[item.LicenseName] = currentVersion;
+                            runtimeLicenses[item.LicenseName] = item;
                         }
                     }
                     catch (Exception ex)
@@ -287,14 +287,12 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
                     }
                 }
                 UpdateTable.Clear();
-                int exNum = 0;
-                foreach (RuntimeLicenseViewModel rtlicense in RuntimeLicenses.Values)
+                foreach (RuntimeLicenseViewModel rtlicense in runtimeLicenses.Values)
                 {
                     RuntimeLicenseViewModel item = rtlicense;
                     try
                     {
                         LicenseConfig configInfo = licBServer.GetLicenseInfo(item.LicenseName, item.Version);
-                        exNum++;
                         if (configInfo.ErrorCode == 0)
                         {//set modes for license
                             BorrowableLicenseViewModel nItem = new BorrowableLicenseViewModel();
@@ -412,10 +410,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
             if (result == 0)
             {
                 string errorReason;
-                int ErrorCode;
-                if (licBServer.BorrowLicense(this.Name, this.Version, IsRenewable, RenewUntilDate, ExpirationDate, out errorReason, out ErrorCode) == false)
+                int errorCode;
+                if (licBServer.BorrowLicense(this.Name, this.Version, IsRenewable, RenewUntilDate, ExpirationDate, out errorReason, out errorCode) == false)
                 {
-                    result = ErrorCode;
+                    result = errorCode;
                     CurrentError = errorReason;
                 }
             }
@@ -549,8 +547,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView.LicenseBorrowing
                 else
                 {          
                     item.IsBorrowPeriodExpired = false;
-                    int WarningDays = lbc.GetWarningDaysAsInt();
-                    if (info.EndDate.Subtract(System.DateTime.Now).TotalDays <= WarningDays)
+                    int warningDays = lbc.GetWarningDaysAsInt();
+                    if (info.EndDate.Subtract(System.DateTime.Now).TotalDays <= warningDays)
                     {
                         item.HasReachedWarningPeriod = true;
                         item.ForegroundColor = ColorToBrush(lbc.GetWarningFgColor());
